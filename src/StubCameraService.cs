@@ -53,7 +53,7 @@ public sealed class StubCameraService : ICameraService
         }
     }
 
-    public LiveStatus GetLiveStatus() => new(true, 1920, 1080);
+    public LiveStatus GetLiveStatus() => new(true, 1920, 1080, null);
 
     public CameraDeviceList ListDevices(bool refresh = true)
     {
@@ -62,9 +62,9 @@ public sealed class StubCameraService : ICameraService
         var list = Enumerable.Range(0, DeviceSlots)
             .Select(index => new CameraDevice(
                 Id: index.ToString(),
-                Name: $"Caméra index {index} (stub)",
+                Label: $"Caméra index {index} (stub)",
                 Index: index,
-                Active: index.ToString() == _selectedId))
+                Selected: index.ToString() == _selectedId))
             .ToList();
         return new CameraDeviceList(true, list, _selectedId);
     }

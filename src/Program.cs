@@ -1,0 +1,144 @@
+using System.Diagnostics;
+using Quabetro.Hardware.Models;
+using Quabetro.Hardware.Services;
+
+// Hors Windows, libgdiplus et OpenCV partagent libjpeg : chargée la première, elle garde ses propres symboles.
+if (OperatingSystem.IsLinux()) System.Runtime.InteropServices.NativeLibrary.TryLoad("libjpeg.so.62", out _);
+
+var builder = WebApplication.CreateBuilder(args);
+
+var dataDir = Environment.GetEnvironmentVariable("HARDWARE_DATA_DIR") is { Length: > 0 } dir
+    ? dir
+    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quabetro", "Hardware");
+Directory.CreateDirectory(dataDir);
+var fileLog = new FileLoggerProvider(dataDir);
+builder.Logging.AddProvider(fileLog);
+
+if (string.IsNullOrEmpty(builder.Configuration["urls"]))
+    builder.WebHost.UseUrls("http://127.0.0.1:5000");
+
+var stub = Environment.GetEnvironmentVariable("HARDWARE_STUB") == "1";
+if (stub)
+{
+    builder.Services.AddSingleton<ICameraService, StubCameraService>();
+    builder.Services.AddSingleton<IComposeService, StubComposeService>();
+}
+else
+{
+    builder.Services.AddSingleton<ICameraService, WindowsCameraService>();
+    builder.Services.AddSingleton<IComposeService, ImageSharpComposeService>();
+}
+
+var app = builder.Build();
+var camera = app.Services.GetRequiredService<ICameraService>();
+var compose = app.Services.GetRequiredService<IComposeService>();
+
+string CameraBackend() => camera switch
+{
+    WindowsCameraService => "windows-opencv",
+    _ => "stub",
+};
+
+app.MapGet("/api/health", () => Results.Json(new
+{
+    camera = new { live = camera.GetLiveStatus(), backend = CameraBackend() },
+}));
+
+app.MapGet("/about", () => Results.Json(new
+{
+    camera = CameraBackend(),
+}));
+
+app.MapGet("/api/logs", (int? lines) => Results.Json(new { lines = fileLog.Tail(lines ?? 200) }));
+
+app.MapGet("/api/camera/devices", (bool? refresh) => Results.Json(camera.ListDevices(refresh ?? true)));
+app.MapPost("/api/camera/select", (SelectCameraRequest req) => Results.Json(camera.SelectDevice(req.DeviceId ?? "")));
+app.MapGet("/api/camera/live", () => Results.Json(camera.GetLiveStatus()));
+
+app.MapPost("/api/camera/capture", async (CaptureRequest req, CancellationToken ct) =>
+{
+    if (!string.IsNullOrWhiteSpace(req.DeviceId))
+    {
+        var selected = camera.SelectDevice(req.DeviceId);
+        if (!selected.Ok)
+        {
+            var code = CaptureFailure.InferCode(selected.Error);
+            return Results.Json(new CaptureResult(false, Error: selected.Error, Code: code), statusCode: CaptureFailure.StatusFor(code));
+        }
+    }
+    using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+    var capture = camera.CaptureAsync(req.SavePath, req.Mirror ?? false, req.RotationDeg ?? 0, cts.Token);
+    if (await Task.WhenAny(capture, Task.Delay(CaptureDeadline.Budget, ct)) != capture)
+    {
+        var progress = camera as ICaptureProgress;
+        var error = CaptureDeadline.Describe(CameraBackend(), progress?.CaptureStage, CaptureDeadline.Budget, progress?.BusyWith);
+        cts.Cancel();
+        app.Logger.LogWarning("[capture] {Error}", error);
+        return Results.Json(new CaptureResult(false, Error: error, Code: CaptureDeadline.Code), statusCode: 504);
+    }
+    var result = await capture;
+    if (result.Ok) return Results.Json(result);
+    var failure = result.Code ?? CaptureFailure.InferCode(result.Error);
+    return Results.Json(result with { Code = failure }, statusCode: CaptureFailure.StatusFor(failure));
+});
+
+app.MapPost("/api/captures/purge", async (PurgeCapturesRequest req) =>
+{
+    var deleted = 0;
+    foreach (var path in req.Paths)
+    {
+        await TetheredShot.ForgetAsync(path);
+        if (!File.Exists(path)) continue;
+        File.Delete(path);
+        deleted++;
+    }
+    return Results.Json(new { ok = true, deleted });
+});
+
+app.MapPost("/api/captures/orient", (OrientCaptureRequest req) =>
+{
+    TetheredShot.OrientInBackground(req.Path, req.RotationDeg ?? 0, app.Logger);
+    return Results.Json(new { ok = true });
+});
+
+app.MapGet("/api/storage/volumes", () => Results.Json(PhotoStorage.Volumes()));
+app.MapGet("/api/storage/browse", (string? path) => Results.Json(PhotoStorage.Browse(path)));
+app.MapPost("/api/storage/check", (StorageCheckRequest req) =>
+{
+    var (ok, error) = PhotoStorage.Check(req.Root);
+    return Results.Json(new { ok, error });
+});
+app.MapPost("/api/storage/export", (StorageExportRequest req) =>
+{
+    byte[]? bytes;
+    try { bytes = string.IsNullOrEmpty(req.DataBase64) ? null : Convert.FromBase64String(req.DataBase64); }
+    catch (FormatException) { return Results.Json(new { ok = false, path = (string?)null, error = "Données base64 invalides." }); }
+    var (ok, path, error) = PhotoStorage.Export(req.Root, req.EventFolder, req.Subfolder!, req.FileName,
+        string.IsNullOrEmpty(req.SourcePath) ? null : req.SourcePath, bytes);
+    return Results.Json(new { ok, path, error });
+});
+
+app.MapPost("/api/exec", (ExecRequest req) =>
+{
+    try
+    {
+        var psi = new ProcessStartInfo(req.Path) { UseShellExecute = false };
+        foreach (var arg in req.Args ?? []) psi.ArgumentList.Add(arg);
+        using var process = Process.Start(psi);
+        app.Logger.LogInformation("[exec] {Path} lancé", req.Path);
+        return Results.Json(new { ok = process != null, pid = process?.Id, error = (string?)null });
+    }
+    catch (Exception ex)
+    {
+        app.Logger.LogWarning("[exec] {Path} introuvable : {Error}", req.Path, ex.Message);
+        return Results.Json(new { ok = false, pid = (int?)null, error = (string?)ex.Message });
+    }
+});
+
+app.MapPost("/api/compose", async (ComposeRequest req, CancellationToken ct) =>
+    Results.Json(await compose.ComposeAsync(req.OutPath, req.Template, req.RawPaths, req.Watermark ?? false, ct)));
+
+app.Lifetime.ApplicationStopped.Register(fileLog.Dispose);
+app.Run();
+
+public partial class Program;
