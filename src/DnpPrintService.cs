@@ -188,7 +188,8 @@ public sealed class DnpPrintService : IPrintService
                 tcs.TrySetResult(new PrintResult(false, jobId, ex.Message, printerName, model));
             }
         });
-        thread.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows())
+            thread.SetApartmentState(ApartmentState.STA);
         thread.IsBackground = true;
         thread.Start();
 
@@ -506,7 +507,7 @@ public sealed class DnpPrintService : IPrintService
         var twoUpMedia = media.Any(m => PaperMatcher.IsTwoUp(m));
         // Cut capability is read only when at least one contract asks for strips, to avoid driver
         // queries otherwise.
-        var cut = twoUpMedia ? WinPrintTicket.ReadCutFeature(name, log: true) : null;
+        var cut = twoUpMedia ? WinPrintTicket.ReadCutFeature(name) : null;
         var privateCut = twoUpMedia && DnpPrivateDevmode.IsDnpDriver(WinPrinterProbe.ReadPrinter(name)?.DriverName);
         return new PrinterPaperInfo(
             PrinterFacts.Describe(defaultPaper),

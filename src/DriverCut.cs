@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -183,4 +185,293 @@ public static class DriverCut
     {
         public override Encoding Encoding => Encoding.UTF8;
     }
+}
+
+/// <summary>Result of pushing the layout's cut onto the print driver's native cut-type feature.</summary>
+public sealed record DriverCutOutcome(bool Applied, string Message);
+
+/// <summary>
+/// Sets the print driver's own cut option on the job through the print-ticket provider
+/// (<c>prntvpt.dll</c>). Only Windows has that provider; elsewhere every call degrades to
+/// "nothing offered".
+/// </summary>
+internal static class WinPrintTicket
+{
+    /// <summary>
+    /// Returns the printer's cut feature, or null when the driver offers none or discovery failed;
+    /// pass fresh to skip the five-minute cache.
+    /// </summary>
+    public static DriverCutFeature? ReadCutFeature(string printer, bool fresh = false)
+    {
+        // Discovery opens the queue and round-trips the driver's capabilities — far too slow to repeat on
+        // every capture, so the answer (including "none") is kept for a while.
+        if (!fresh && Features.TryGetValue(printer, out var cached) && DateTime.UtcNow - cached.At < FeatureCacheFor)
+            return cached.Feature;
+
+        // Any failure, thrown or an HRESULT, leaves found null, and that null is cached like a
+        // real answer so a broken driver is not probed again on every capture.
+        DriverCutFeature? found = null;
+        try
+        {
+            found = WithProvider(printer, provider =>
+            {
+                var capabilities = NewStream();
+                return PTGetPrintCapabilities(provider, null, capabilities, out _) >= 0
+                    ? DriverCut.Find(ReadAll(capabilities))
+                    : null;
+            });
+        }
+        catch
+        {
+        }
+
+        // Each printer name keeps one entry; a later write replaces it, and lookups ignore letter
+        // case.
+        Features[printer] = (found, DateTime.UtcNow);
+        return found;
+    }
+
+    /// <summary>
+    /// Returns null when the driver offers no cut or no option matches the layout, so the caller
+    /// can fall back; otherwise it says whether the driver kept the cut.
+    /// </summary>
+    public static DriverCutOutcome? ApplyCut(System.Drawing.Printing.PrintDocument doc, string printer,
+        bool twoUp)
+    {
+        var feature = ReadCutFeature(printer);
+        if (feature == null) return null;
+        var wanted = DriverCut.WantedOption(feature, twoUp);
+        if (wanted == null)
+            return null;
+
+        var job = IntPtr.Zero;
+        try
+        {
+            // GetHdevmode hands back a fresh global copy of the job settings that this method
+            // owns, which is why the outer finally frees it.
+            job = doc.PrinterSettings.GetHdevmode(doc.DefaultPageSettings);
+            return WithProvider(printer, (Func<IntPtr, DriverCutOutcome>)(provider =>
+            {
+                var jobTicket = NewStream();
+                var locked = GlobalLock(job);
+                if (locked == IntPtr.Zero) return new DriverCutOutcome(false, "DEVMODE du tirage illisible");
+                int hr;
+                try
+                {
+                    // A DEVMODE's full size is dmSize (offset 68) plus dmDriverExtra (offset 70);
+                    // masking with 0xFFFF reads both as unsigned, so the driver's private bytes
+                    // are converted too.
+                    var devmodeSize = (uint)((Marshal.ReadInt16(locked, 68) & 0xFFFF)
+                                      + (Marshal.ReadInt16(locked, 70) & 0xFFFF));
+                    hr = PTConvertDevModeToPrintTicket(provider, devmodeSize, locked, JobScope, jobTicket);
+                }
+                finally
+                {
+                    // Unlock right after conversion; the ticket stream now holds everything still
+                    // needed from the DEVMODE.
+                    GlobalUnlock(job);
+                }
+
+                if (hr < 0) return new DriverCutOutcome(false, $"conversion du DEVMODE refusée (0x{hr:X8})");
+
+                var current = DriverCut.SelectedOption(ReadAll(jobTicket), feature);
+                // Nothing to merge when the job already carries the wanted option, and the
+                // document's settings stay untouched.
+                if (current == wanted)
+                    return new DriverCutOutcome(true, feature.Label + " déjà sur " + wanted);
+
+                var result = NewStream();
+                // Merge reads from the current position, and ReadAll above left the job ticket at
+                // its end, so it is rewound first.
+                hr = PTMergeAndValidatePrintTicket(provider, Rewind(jobTicket),
+                    StreamOf(DriverCut.DeltaTicket(feature, wanted)), JobScope, result, out var mergeError);
+                if (hr < 0)
+                    return new DriverCutOutcome(false, "fusion refusée par le pilote : " + (mergeError ?? $"0x{hr:X8}"));
+
+                var back = ReadAll(result);
+                // A driver may accept the delta but settle on another option during validation;
+                // the merged result is read back so that case counts as a failure.
+                if (DriverCut.SelectedOption(back, feature) != wanted)
+                    return new DriverCutOutcome(false, "le pilote n'a pas gardé " + feature.Label + " = " + wanted);
+
+                // The result stream was written to the end by the merge and must be rewound before
+                // it is converted back.
+                hr = PTConvertPrintTicketToDevMode(provider, Rewind(result), UserDefaultDevmode, JobScope,
+                    out var dmSize, out var devmode, out var convertError);
+                if (hr < 0 || devmode == IntPtr.Zero)
+                    return new DriverCutOutcome(false, "retour au DEVMODE refusé : " + (convertError ?? $"0x{hr:X8}"));
+                try
+                {
+                    ApplyDevmode(doc, devmode, dmSize);
+                }
+                finally
+                {
+                    // The converted DEVMODE belongs to the provider and must be handed back
+                    // through PTReleaseMemory, even when copying it fails.
+                    PTReleaseMemory(devmode);
+                }
+
+                // For two-up layouts the message shows the strip label, not the raw option name.
+                return new DriverCutOutcome(true, feature.Label + " = " + (twoUp ? feature.StripLabel : wanted));
+            })) ?? new DriverCutOutcome(false, "fournisseur de ticket indisponible");
+        }
+        catch (Exception ex)
+        {
+            return new DriverCutOutcome(false, ex.Message);
+        }
+        finally
+        {
+            // Runs on every exit path, including early returns inside the lambda, so the job copy
+            // is freed exactly once.
+            if (job != IntPtr.Zero) GlobalFree(job);
+        }
+    }
+
+    // PrintDocument keeps its own copy of what it is handed; writing the merged ticket's DEVMODE back
+    // is what makes the cut travel to the queue.
+    private static void ApplyDevmode(System.Drawing.Printing.PrintDocument doc, IntPtr devmode, uint size)
+    {
+        // SetHdevmode needs a global handle, but the provider's buffer is not one, so it is copied
+        // into a movable block first.
+        var mine = GlobalAlloc(GmemMoveable, (UIntPtr)size);
+        if (mine == IntPtr.Zero) throw new OutOfMemoryException("DEVMODE");
+        try
+        {
+            var locked = GlobalLock(mine);
+            if (locked == IntPtr.Zero) throw new InvalidOperationException("DEVMODE verrouillé");
+            try
+            {
+                var bytes = new byte[size];
+                Marshal.Copy(devmode, bytes, 0, bytes.Length);
+                Marshal.Copy(bytes, 0, locked, bytes.Length);
+            }
+            finally
+            {
+                GlobalUnlock(mine);
+            }
+
+            doc.PrinterSettings.SetHdevmode(mine);
+            doc.DefaultPageSettings.SetHdevmode(mine);
+        }
+        finally
+        {
+            // SetHdevmode copies the block, so the local handle is freed even after a successful
+            // hand-off.
+            GlobalFree(mine);
+        }
+    }
+
+    private static T? WithProvider<T>(string printer, Func<IntPtr, T?> use) where T : class
+    {
+        // Version 1 is the only provider version asked for; a failed open or a null handle means
+        // no provider, and callers get null.
+        if (PTOpenProvider(printer, 1, out var provider) < 0 || provider == IntPtr.Zero)
+            return null;
+        try { return use(provider); }
+        finally { PTCloseProvider(provider); }
+    }
+
+    private static IStream NewStream()
+    {
+        // With deleteOnRelease true the stream owns its HGLOBAL and frees it when released.
+        Marshal.ThrowExceptionForHR(CreateStreamOnHGlobal(IntPtr.Zero, true, out var stream));
+        return stream;
+    }
+
+    private static IStream StreamOf(string xml)
+    {
+        var stream = NewStream();
+        var bytes = Encoding.UTF8.GetBytes(xml);
+        stream.Write(bytes, bytes.Length, IntPtr.Zero);
+        return Rewind(stream);
+    }
+
+    private static IStream Rewind(IStream stream)
+    {
+        stream.Seek(0, 0 /*STREAM_SEEK_SET*/, IntPtr.Zero);
+        return stream;
+    }
+
+    private static string ReadAll(IStream stream)
+    {
+        Rewind(stream);
+        using var buffer = new MemoryStream();
+        var chunk = new byte[16 * 1024];
+        var read = Marshal.AllocHGlobal(sizeof(int));
+        try
+        {
+            for (;;)
+            {
+                // The byte count comes back through an unmanaged int because IStream.Read reports
+                // it by pointer; a read of zero ends the loop.
+                stream.Read(chunk, chunk.Length, read);
+                var n = Marshal.ReadInt32(read);
+                if (n <= 0) break;
+                buffer.Write(chunk, 0, n);
+            }
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(read);
+        }
+
+        buffer.Position = 0;
+        // The ticket XML may carry a BOM or be UTF-16, so the encoding is taken from the BOM when
+        // one is present.
+        using var reader = new StreamReader(buffer, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
+        return reader.ReadToEnd();
+    }
+
+    private const int JobScope = 2; // job-wide ticket scope
+    private const uint GmemMoveable = 2;
+    private const int UserDefaultDevmode = 0;
+
+    // How long a cut answer (or an unanswered driver) holds across captures.
+    private static readonly TimeSpan FeatureCacheFor = TimeSpan.FromMinutes(5);
+
+    // keyed by printer name
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (DriverCutFeature?
+        Feature, DateTime At)> Features = new(StringComparer.OrdinalIgnoreCase);
+
+    [DllImport("prntvpt.dll", CharSet = CharSet.Unicode)]
+    private static extern int PTOpenProvider(string printerName, int version, out IntPtr provider);
+
+    [DllImport("prntvpt.dll")]
+    private static extern int PTCloseProvider(IntPtr provider);
+
+    [DllImport("prntvpt.dll")]
+    private static extern int PTGetPrintCapabilities(IntPtr provider, IStream? printTicket, IStream capabilities,
+        [MarshalAs(UnmanagedType.BStr)] out string? error);
+
+    [DllImport("prntvpt.dll")]
+    private static extern int PTConvertDevModeToPrintTicket(IntPtr provider, uint devmodeSize, IntPtr devmode,
+        int scope, IStream printTicket);
+
+    [DllImport("prntvpt.dll")]
+    private static extern int PTMergeAndValidatePrintTicket(IntPtr provider, IStream baseTicket, IStream deltaTicket,
+        int scope, IStream resultTicket, [MarshalAs(UnmanagedType.BStr)] out string? error);
+
+    [DllImport("prntvpt.dll")]
+    private static extern int PTConvertPrintTicketToDevMode(IntPtr provider, IStream printTicket,
+        int baseDevmodeType, int scope, out uint devmodeSize, out IntPtr devmode,
+        [MarshalAs(UnmanagedType.BStr)] out string? error);
+
+    [DllImport("prntvpt.dll")]
+    private static extern int PTReleaseMemory(IntPtr buffer);
+
+    [DllImport("ole32.dll")]
+    private static extern int CreateStreamOnHGlobal(IntPtr hGlobal, bool deleteOnRelease,
+        [MarshalAs(UnmanagedType.Interface)] out IStream stream);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern IntPtr GlobalAlloc(uint flags, nuint bytes);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern IntPtr GlobalLock(IntPtr handle);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool GlobalUnlock(IntPtr handle);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern IntPtr GlobalFree(IntPtr handle);
 }

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using Quabetro.Hardware.Models;
 using Quabetro.Hardware.Services;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 
 // Hors Windows, libgdiplus et OpenCV partagent libjpeg : chargée la première, elle garde ses propres symboles.
 if (OperatingSystem.IsLinux()) System.Runtime.InteropServices.NativeLibrary.TryLoad("libjpeg.so.62", out _);
@@ -22,16 +24,19 @@ if (stub)
 {
     builder.Services.AddSingleton<ICameraService, StubCameraService>();
     builder.Services.AddSingleton<IComposeService, StubComposeService>();
+    builder.Services.AddSingleton<IPrintService, StubPrintService>();
 }
 else
 {
     builder.Services.AddSingleton<ICameraService, WindowsCameraService>();
     builder.Services.AddSingleton<IComposeService, ImageSharpComposeService>();
+    builder.Services.AddSingleton<IPrintService, DnpPrintService>();
 }
 
 var app = builder.Build();
 var camera = app.Services.GetRequiredService<ICameraService>();
 var compose = app.Services.GetRequiredService<IComposeService>();
+var print = app.Services.GetRequiredService<IPrintService>();
 
 string CameraBackend() => camera switch
 {
@@ -42,11 +47,13 @@ string CameraBackend() => camera switch
 app.MapGet("/api/health", () => Results.Json(new
 {
     camera = new { live = camera.GetLiveStatus(), backend = CameraBackend() },
+    printer = print.LiveState(null!),
 }));
 
 app.MapGet("/about", () => Results.Json(new
 {
     camera = CameraBackend(),
+    print = print.GetType().Name,
 }));
 
 app.MapGet("/api/logs", (int? lines) => Results.Json(new { lines = fileLog.Tail(lines ?? 200) }));
@@ -137,6 +144,51 @@ app.MapPost("/api/exec", (ExecRequest req) =>
 
 app.MapPost("/api/compose", async (ComposeRequest req, CancellationToken ct) =>
     Results.Json(await compose.ComposeAsync(req.OutPath, req.Template, req.RawPaths, req.Watermark ?? false, ct)));
+
+app.MapPost("/api/print", async (PrintRequest req, CancellationToken ct) =>
+{
+    var jobId = Guid.NewGuid().ToString("N")[..12];
+    var path = req.ImagePath;
+    var temporary = new List<string>();
+    try
+    {
+        if (PrintImageSource.IsDataUrl(path))
+        {
+            var (image, error) = PrintImageSource.Decode(path);
+            if (image is null) return Results.Json(new PrintResult(false, jobId, error));
+            path = PrintImageSource.WriteToSpool(dataDir, image, jobId);
+            temporary.Add(path);
+        }
+        var color = (req.Color ?? PrintColor.Identity).Clamped();
+        if (!color.IsIdentity && File.Exists(path))
+        {
+            using var copy = await Image.LoadAsync<Rgb24>(SafeImageDecoding.Options, path, ct);
+            PrintColorCorrection.Apply(copy, color);
+            path = Path.Combine(Directory.CreateDirectory(Path.Combine(dataDir, PrintImageSource.SpoolFolder)).FullName, $"print-{jobId}-couleur.jpg");
+            await copy.SaveAsJpegAsync(path, ct);
+            temporary.Add(path);
+        }
+        var media = string.IsNullOrWhiteSpace(req.Paper) ? null : new PrintMedia(req.Paper, req.Layout ?? "single");
+        return Results.Json(await print.PrintAsync(path, req.Copies, req.Printer, req.Alignment, media, ct));
+    }
+    finally
+    {
+        foreach (var file in temporary) PrintImageSource.TryDelete(file);
+    }
+});
+
+app.MapPost("/api/print/test", async (PrintTestRequest req, CancellationToken ct) =>
+{
+    var printer = string.IsNullOrWhiteSpace(req.Printer) ? print.ListPrinters().Selected : req.Printer;
+    var page = await TestPageImage.WriteAsync(dataDir, printer, req.Alignment, req.Color, ct);
+    return Results.Json(await print.PrintAsync(page, 1, printer, req.Alignment, cancellationToken: ct));
+});
+
+app.MapGet("/api/printers", () => Results.Json(print.ListPrinters()));
+app.MapPost("/api/printers/diagnose", (PrinterDiagnoseRequest req) =>
+    Results.Json(print.Diagnose(req.Printer!, req.Media?.Select(m => new PrintMedia(m.Paper, m.Layout)).ToList() ?? [])));
+app.MapGet("/api/printers/state", (string? printer) => Results.Json(print.LiveState(printer!)));
+app.MapPost("/api/printers/clear", (string? printer) => Results.Json(print.ClearQueue(printer!)));
 
 app.Lifetime.ApplicationStopped.Register(fileLog.Dispose);
 app.Run();
