@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Quabetro.Hardware.Models;
 using Quabetro.Hardware.Services;
+using Quabetro.Hardware.Services.Payment;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 
@@ -33,10 +34,28 @@ else
     builder.Services.AddSingleton<IPrintService, DnpPrintService>();
 }
 
+switch (Environment.GetEnvironmentVariable("HARDWARE_PAYMENT")?.Trim().ToLowerInvariant())
+{
+    case "jofemar":
+        builder.Services.AddSingleton<IPaymentTerminal>(sp => new MdbPaymentTerminal(
+            new SerialMdbLink(Environment.GetEnvironmentVariable("HARDWARE_PAYMENT_PORT"), sp.GetRequiredService<ILogger<SerialMdbLink>>()),
+            "jofemar", sp.GetRequiredService<ILogger<MdbPaymentTerminal>>()));
+        break;
+    case "simulated":
+        builder.Services.AddSingleton<SimulatedMdbLink>();
+        builder.Services.AddSingleton<IPaymentTerminal>(sp => new MdbPaymentTerminal(
+            sp.GetRequiredService<SimulatedMdbLink>(), "simulated", sp.GetRequiredService<ILogger<MdbPaymentTerminal>>()));
+        break;
+    default:
+        builder.Services.AddSingleton<IPaymentTerminal, DisabledPaymentTerminal>();
+        break;
+}
+
 var app = builder.Build();
 var camera = app.Services.GetRequiredService<ICameraService>();
 var compose = app.Services.GetRequiredService<IComposeService>();
 var print = app.Services.GetRequiredService<IPrintService>();
+var terminal = app.Services.GetRequiredService<IPaymentTerminal>();
 
 string CameraBackend() => camera switch
 {
@@ -48,12 +67,14 @@ app.MapGet("/api/health", () => Results.Json(new
 {
     camera = new { live = camera.GetLiveStatus(), backend = CameraBackend() },
     printer = print.LiveState(null!),
+    terminal = terminal.GetStatus(),
 }));
 
 app.MapGet("/about", () => Results.Json(new
 {
     camera = CameraBackend(),
     print = print.GetType().Name,
+    terminal = terminal.Backend,
 }));
 
 app.MapGet("/api/logs", (int? lines) => Results.Json(new { lines = fileLog.Tail(lines ?? 200) }));
@@ -190,7 +211,31 @@ app.MapPost("/api/printers/diagnose", (PrinterDiagnoseRequest req) =>
 app.MapGet("/api/printers/state", (string? printer) => Results.Json(print.LiveState(printer!)));
 app.MapPost("/api/printers/clear", (string? printer) => Results.Json(print.ClearQueue(printer!)));
 
+app.MapGet("/api/terminal", () => Results.Json(terminal.GetStatus()));
+app.MapPost("/api/terminal/reconnect", () => Results.Json(terminal.Reconnect()));
+app.MapPost("/api/terminal/charges", (TerminalChargeRequest req) =>
+{
+    var result = terminal.StartCharge(req.AmountCents, req.Reference);
+    return Results.Json(result, statusCode: result.Ok ? 200 : result.Code == "invalid_amount" ? 400 : 409);
+});
+app.MapGet("/api/terminal/charges/{id}", (string id) => ChargeOrNotFound(terminal.GetCharge(id)));
+app.MapPost("/api/terminal/charges/{id}/cancel", (string id) => ChargeOrNotFound(terminal.Cancel(id)));
+app.MapPost("/api/terminal/charges/{id}/complete", (string id, TerminalCompleteRequest req) =>
+    ChargeOrNotFound(terminal.Complete(id, req.Delivered)));
+app.MapPost("/api/terminal/simulate", (TerminalSimulateRequest req) =>
+{
+    if (app.Services.GetService<SimulatedMdbLink>() is not { } simulator)
+        return Results.Json(new { ok = false, error = "Terminal non simulé sur ce poste." }, statusCode: 409);
+    if (req.Outcome is not ("approve" or "decline" or "wait"))
+        return Results.Json(new { ok = false, error = "Issue inconnue : approve, decline ou wait." }, statusCode: 400);
+    simulator.NextOutcome = req.Outcome;
+    return Results.Json(new { ok = true, error = (string?)null });
+});
+
 app.Lifetime.ApplicationStopped.Register(fileLog.Dispose);
 app.Run();
+
+static IResult ChargeOrNotFound(TerminalCharge? charge) =>
+    charge is null ? Results.Json(new { error = "Paiement inconnu." }, statusCode: 404) : Results.Json(charge);
 
 public partial class Program;

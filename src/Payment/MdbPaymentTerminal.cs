@@ -325,7 +325,7 @@ public sealed class MdbPaymentTerminal : IPaymentTerminal, IDisposable
                 return TerminalChargeResult.Fail("absent", "Terminal de paiement injoignable.");
             }
 
-            return new TerminalChargeResult(true, charge.Snapshot());
+            return new TerminalChargeResult(true, charge.Snapshot(), null, null);
         }
     }
 
