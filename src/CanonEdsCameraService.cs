@@ -3297,7 +3297,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
 
     public ulong LiveFrameSequence => _frames.Sequence;
 
-    public Task<(byte[] Bytes, ulong Sequence)?> NextLiveFrameAsync(
+    public Task<(byte[] Data, ulong Sequence)?> NextLiveFrameAsync(
         ulong after,
         TimeSpan timeout,
         CancellationToken cancellationToken) =>

@@ -13,7 +13,7 @@ namespace Quabetro.Hardware.Services;
 /// appel) → pompe des messages (<c>pump</c>) → attente du travail suivant ou du délai. <c>stop</c>
 /// en sortie de boucle.
 /// </summary>
-internal sealed class DeviceThread : IDisposable
+internal class DeviceThread : IDisposable
 {
     /// <summary>
     /// Seuil (ms) au-delà duquel un travail est jugé lent : le chien de garde alerte et la fin du

@@ -85,3 +85,90 @@ internal interface IPortableDeviceManager
     [MethodImpl(MethodImplOptions.PreserveSig)]
     int GetPrivateDevices(nint pPnPDeviceIDs, ref uint pcPnPDeviceIDs);
 }
+
+/// <summary>Clé d'une valeur WPD : un GUID de catégorie et un numéro.</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct PROPERTYKEY
+{
+    public Guid fmtid;
+    public uint pid;
+
+    public PROPERTYKEY(Guid fmtid, uint pid)
+    {
+        this.fmtid = fmtid;
+        this.pid = pid;
+    }
+}
+
+/// <summary>PROPVARIANT réduit aux entiers non signés et aux pointeurs que ce code échange.</summary>
+[StructLayout(LayoutKind.Explicit, Size = 24)]
+internal struct PROPVARIANT
+{
+    public const ushort VT_UI4 = 19;
+
+    [FieldOffset(0)] public ushort vt;
+    [FieldOffset(8)] public uint ulVal;
+    [FieldOffset(8)] public nint pointer;
+
+    public static PROPVARIANT FromUInt(uint value) => new() { vt = VT_UI4, ulVal = value };
+}
+
+/// <summary>Ordre de la vtable de PortableDeviceTypes.h, jusqu'aux membres utilisés.</summary>
+[ComImport, Guid("6848F6F2-3155-4F86-B6F5-263EEEAB3143")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IPortableDeviceValues
+{
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetCount(out uint pcelt);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetAt(uint index, ref PROPERTYKEY pKey, ref PROPVARIANT pValue);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetValue(ref PROPERTYKEY key, ref PROPVARIANT pValue);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetValue(ref PROPERTYKEY key, out PROPVARIANT pValue);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetStringValue(ref PROPERTYKEY key, [MarshalAs(UnmanagedType.LPWStr)] string value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetStringValue(ref PROPERTYKEY key, [MarshalAs(UnmanagedType.LPWStr)] out string value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetUnsignedIntegerValue(ref PROPERTYKEY key, uint value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetUnsignedIntegerValue(ref PROPERTYKEY key, out uint value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetSignedIntegerValue(ref PROPERTYKEY key, int value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetSignedIntegerValue(ref PROPERTYKEY key, out int value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetUnsignedLargeIntegerValue(ref PROPERTYKEY key, ulong value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetUnsignedLargeIntegerValue(ref PROPERTYKEY key, out ulong value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetSignedLargeIntegerValue(ref PROPERTYKEY key, long value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetSignedLargeIntegerValue(ref PROPERTYKEY key, out long value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetFloatValue(ref PROPERTYKEY key, float value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetFloatValue(ref PROPERTYKEY key, out float value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetErrorValue(ref PROPERTYKEY key, int value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetErrorValue(ref PROPERTYKEY key, out int value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetKeyValue(ref PROPERTYKEY key, ref PROPERTYKEY value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetKeyValue(ref PROPERTYKEY key, out PROPERTYKEY value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetBoolValue(ref PROPERTYKEY key, int value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetBoolValue(ref PROPERTYKEY key, out int value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetIUnknownValue(ref PROPERTYKEY key, [MarshalAs(UnmanagedType.IUnknown)] object value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetIUnknownValue(ref PROPERTYKEY key, [MarshalAs(UnmanagedType.IUnknown)] out object value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetGuidValue(ref PROPERTYKEY key, ref Guid value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetGuidValue(ref PROPERTYKEY key, out Guid value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetBufferValue(ref PROPERTYKEY key, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] byte[] value, uint cbValue);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetBufferValue(ref PROPERTYKEY key, out nint value, out uint cbValue);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetIPortableDeviceValuesValue(ref PROPERTYKEY key, IPortableDeviceValues value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetIPortableDeviceValuesValue(ref PROPERTYKEY key, out IPortableDeviceValues value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetIPortableDevicePropVariantCollectionValue(ref PROPERTYKEY key, IPortableDevicePropVariantCollection value);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetIPortableDevicePropVariantCollectionValue(ref PROPERTYKEY key, out IPortableDevicePropVariantCollection value);
+}
+
+[ComImport, Guid("89B2E422-4F1B-4316-BCEF-A44AFEA83EB3")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IPortableDevicePropVariantCollection
+{
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetCount(ref uint pcElems);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetAt(uint dwIndex, ref PROPVARIANT pValue);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Add(ref PROPVARIANT pValue);
+}
+
+/// <summary>Classes COM de WPD.</summary>
+internal static class WpdClsid
+{
+    public static readonly Guid PortableDeviceManager = new("0AF10CEC-2ECD-4B92-9581-34F6AE0637F3");
+    public static readonly Guid PortableDeviceFTM = new("F7C0039A-4762-488A-B4B3-760EF9A1BA9B");
+    public static readonly Guid PortableDeviceValues = new("0C15D503-D017-47CE-9016-7B3F978721CC");
+    public static readonly Guid PortableDevicePropVariantCollection = new("08A99E2F-6D6D-4B80-AF5A-BAF2BCBE4CB9");
+
+    /// <summary>Instance de la classe COM <paramref name="clsid"/>.</summary>
+    public static T Create<T>(Guid clsid) => (T)Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, throwOnError: true)!)!;
+}
