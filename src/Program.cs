@@ -51,11 +51,14 @@ switch (Environment.GetEnvironmentVariable("HARDWARE_PAYMENT")?.Trim().ToLowerIn
         break;
 }
 
+builder.Services.AddSingleton(sp => new LocalShareService(dataDir, sp.GetRequiredService<ILogger<LocalShareService>>()));
+
 var app = builder.Build();
 var camera = app.Services.GetRequiredService<ICameraService>();
 var compose = app.Services.GetRequiredService<IComposeService>();
 var print = app.Services.GetRequiredService<IPrintService>();
 var terminal = app.Services.GetRequiredService<IPaymentTerminal>();
+var share = app.Services.GetRequiredService<LocalShareService>();
 
 string CameraBackend() => camera switch
 {
@@ -68,6 +71,7 @@ app.MapGet("/api/health", () => Results.Json(new
     camera = new { live = camera.GetLiveStatus(), backend = CameraBackend() },
     printer = print.LiveState(null!),
     terminal = terminal.GetStatus(),
+    share = share.Status(),
 }));
 
 app.MapGet("/about", () => Results.Json(new
@@ -231,6 +235,20 @@ app.MapPost("/api/terminal/simulate", (TerminalSimulateRequest req) =>
     simulator.NextOutcome = req.Outcome;
     return Results.Json(new { ok = true, error = (string?)null });
 });
+
+app.MapGet("/api/share", () => Results.Json(share.Status()));
+app.MapGet("/api/share/addresses", () => Results.Json(share.Addresses()));
+app.MapPost("/api/share/start", (LocalShareStartRequest req) =>
+{
+    var status = share.Start(req);
+    return Results.Json(status, statusCode: status.Running ? 200 : 409);
+});
+app.MapPost("/api/share/publish", (LocalSharePublishRequest req) =>
+{
+    try { return Results.Json(share.Publish(req)); }
+    catch (ArgumentException ex) { return Results.Json(new { error = ex.Message }, statusCode: 400); }
+});
+app.MapPost("/api/share/purge", (LocalSharePurgeRequest req) => Results.Json(new { ok = true, purged = share.Purge(req) }));
 
 app.Lifetime.ApplicationStopped.Register(fileLog.Dispose);
 app.Run();
