@@ -4,13 +4,22 @@ namespace Quabetro.Hardware.Tests;
 
 public class ShareTests
 {
-    static async Task<(ServiceHost Host, HttpClient Guest)> Started()
+    /// <summary>The service with its share started on 127.0.0.1, and a guest's client on the share.</summary>
+    sealed record Share(ServiceHost Host, HttpClient Guest) : IDisposable
+    {
+        public void Dispose()
+        {
+            Guest.Dispose();
+            Host.Dispose();
+        }
+    }
+
+    static async Task<Share> Started()
     {
         var host = new ServiceHost();
         var (status, started) = await host.Post("/api/share/start", new { ip = "127.0.0.1" });
         Assert.Equal(200, status);
-        var guest = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{started.GetProperty("port").GetInt32()}/") };
-        return (host, guest);
+        return new Share(host, new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{started.GetProperty("port").GetInt32()}/") });
     }
 
     static object Session(string token, string session, DateTimeOffset expires, params (string Name, byte[] Bytes)[] files) => new
@@ -23,9 +32,8 @@ public class ShareTests
     [Fact]
     public async Task Share_starts_and_reports_its_status()
     {
-        var (host, guest) = await Started();
-        using var _ = host;
-        using var __ = guest;
+        using var share = await Started();
+        var (host, guest) = share;
         var (_, status) = await host.Get("/api/share");
         Assert.True(status.GetProperty("running").GetBoolean());
         Assert.Equal("127.0.0.1", status.GetProperty("ip").GetString());
@@ -41,9 +49,8 @@ public class ShareTests
     [Fact]
     public async Task Guests_fetch_the_published_page_and_photos()
     {
-        var (host, guest) = await Started();
-        using var _ = host;
-        using var __ = guest;
+        using var share = await Started();
+        var (host, guest) = share;
         var a = File.ReadAllBytes(host.Jpeg("a.jpg", 300, 200, new Rgb24(200, 0, 0)));
         var b = File.ReadAllBytes(host.Jpeg("b.jpg", 200, 300, new Rgb24(0, 0, 200)));
         var (status, entry) = await host.Post("/api/share/publish", Session("tok1", "mariage", DateTimeOffset.UtcNow.AddHours(1), ("a.jpg", a), ("b.jpg", b)));
@@ -65,9 +72,8 @@ public class ShareTests
     [Fact]
     public async Task Unknown_tokens_files_and_expired_sessions_are_not_served()
     {
-        var (host, guest) = await Started();
-        using var _ = host;
-        using var __ = guest;
+        using var share = await Started();
+        var (host, guest) = share;
         var a = File.ReadAllBytes(host.Jpeg("a.jpg", 30, 20, new Rgb24(0, 0, 0)));
         await host.Post("/api/share/publish", Session("old", "s1", DateTimeOffset.UtcNow.AddMinutes(-1), ("a.jpg", a)));
         await host.Post("/api/share/publish", Session("new", "s2", DateTimeOffset.UtcNow.AddHours(1), ("a.jpg", a)));
@@ -82,9 +88,8 @@ public class ShareTests
     [Fact]
     public async Task Purge_by_session_then_all_empties_the_share()
     {
-        var (host, guest) = await Started();
-        using var _ = host;
-        using var __ = guest;
+        using var share = await Started();
+        var (host, guest) = share;
         var a = File.ReadAllBytes(host.Jpeg("a.jpg", 30, 20, new Rgb24(0, 0, 0)));
         foreach (var (token, session) in new[] { ("t1", "s1"), ("t2", "s1"), ("t3", "s2") })
             await host.Post("/api/share/publish", Session(token, session, DateTimeOffset.UtcNow.AddHours(1), ("a.jpg", a)));
