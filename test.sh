@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 if [ "$(id -u)" = 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq libgdiplus libgtk-3-0 gcc \
-    cups cups-client libcups2-dev ghostscript >/dev/null
+    cups cups-client libcups2-dev ghostscript libjpeg-dev >/dev/null
   # The stand-in photo printer: a CUPS queue whose backend keeps each job in a file.
   install -m 755 stubs/cups/keep /usr/lib/cups/backend/keep
   pgrep -x cupsd >/dev/null || cupsd
@@ -15,5 +15,9 @@ if [ "$(id -u)" = 0 ]; then
 fi
 mkdir -p stubs/build
 gcc -shared -fPIC -O2 -o stubs/build/libwinspool.drv.so stubs/winspool/winspool.c -lcups
+gcc -shared -fPIC -O2 -o stubs/build/EDSDK.dll.so stubs/edsdk/edsdk.c -ljpeg -lpthread
+without_stand_ins="${LD_LIBRARY_PATH:-}"
 export LD_LIBRARY_PATH="$PWD/stubs/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-dotnet test Quabetro.Hardware.slnx
+dotnet test Quabetro.Hardware.slnx --filter "Category!=WithoutCanonSdk"
+# The Canon module's absence, checked in a run that does not see the stand-in SDK.
+LD_LIBRARY_PATH="$without_stand_ins" dotnet test Quabetro.Hardware.slnx --no-build --filter "Category=WithoutCanonSdk"
