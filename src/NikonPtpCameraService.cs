@@ -120,7 +120,7 @@ public sealed partial class NikonPtpCameraService : ITetheredCamera, ICameraServ
     /// <summary>Tient la visée active tant qu’un lecteur la tire.</summary>
     public void KeepLiveViewAlive() => Interlocked.Exchange(ref _lastReaderTicks, DateTime.UtcNow.Ticks);
     public ulong LiveFrameSequence => _frames.Sequence;
-    public Task<(byte[] Jpeg, ulong Sequence)?> NextLiveFrameAsync(ulong after, TimeSpan timeout, CancellationToken cancellationToken)
+    public Task<(byte[] Data, ulong Sequence)?> NextLiveFrameAsync(ulong after, TimeSpan timeout, CancellationToken cancellationToken)
         => _frames.NextAsync(after, timeout, cancellationToken);
     public void StopLiveView()
     {
@@ -416,6 +416,8 @@ public sealed partial class NikonPtpCameraService : ITetheredCamera, ICameraServ
     /// <summary>Refus d’une commande, avec le code PTP du boîtier.</summary>
     private sealed partial class NikonCallException : InvalidOperationException
     {
+        public NikonCallException(string step, ushort code) : base(step + " : " + Ptp.Describe(code)) => Code = code;
+
         public ushort Code { get; }
     }
 

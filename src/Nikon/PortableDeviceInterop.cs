@@ -169,6 +169,17 @@ internal static class WpdClsid
     public static readonly Guid PortableDeviceValues = new("0C15D503-D017-47CE-9016-7B3F978721CC");
     public static readonly Guid PortableDevicePropVariantCollection = new("08A99E2F-6D6D-4B80-AF5A-BAF2BCBE4CB9");
 
-    /// <summary>Instance de la classe COM <paramref name="clsid"/>.</summary>
-    public static T Create<T>(Guid clsid) => (T)Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, throwOnError: true)!)!;
+    /// <summary>Instance de la classe COM <paramref name="clsid"/> ; hors de Windows, la classe de même GUID de
+    /// l’assemblage de remplacement que nomme HARDWARE_WPD_STANDIN.</summary>
+    public static T Create<T>(Guid clsid)
+    {
+        if (OperatingSystem.IsWindows()) return (T)Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, throwOnError: true)!)!;
+        var standIn = Environment.GetEnvironmentVariable("HARDWARE_WPD_STANDIN");
+        var type = string.IsNullOrEmpty(standIn)
+            ? null
+            : System.Reflection.Assembly.LoadFrom(standIn).GetTypes().FirstOrDefault(t => t.IsClass && t.GUID == clsid);
+        return type is null
+            ? throw new PlatformNotSupportedException("Windows Portable Devices indisponible sur ce système.")
+            : (T)Activator.CreateInstance(type)!;
+    }
 }

@@ -1,0 +1,101 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using Quabetro.Hardware.Services;
+using SixLabors.ImageSharp;
+
+namespace Quabetro.Hardware.Tests;
+
+/// <summary>The Nikon body through NikonPtpCameraService and the WPD stand-in of stubs/wpd.</summary>
+public sealed class NikonTests : IDisposable
+{
+    public static readonly string StandIn = Path.Combine(AppContext.BaseDirectory, "Quabetro.Hardware.WpdStandIn.dll");
+
+    readonly string _dir = Directory.CreateTempSubdirectory("hw-nikon-").FullName;
+    NikonPtpCameraService? _nikon;
+
+    NikonPtpCameraService Start(string? standIn = null)
+    {
+        Environment.SetEnvironmentVariable("HARDWARE_WPD_STANDIN", standIn ?? StandIn);
+        return _nikon = new NikonPtpCameraService(NullLogger<NikonPtpCameraService>.Instance);
+    }
+
+    public void Dispose()
+    {
+        _nikon?.Dispose();
+        foreach (var name in new[] { "HARDWARE_WPD_STANDIN", "WPD_STUB_BUSY", "WPD_STUB_UNPLUGGED" })
+            Environment.SetEnvironmentVariable(name, null);
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public async Task Lists_the_body_and_captures_a_jpeg()
+    {
+        var nikon = Start();
+
+        var body = Assert.Single(nikon.ListDevices().Devices);
+        Assert.Equal(("nikon:0", "Nikon — Z 6"), (body.Id, body.Label));
+        var path = Path.Combine(_dir, "shot.jpg");
+        var result = await nikon.CaptureAsync(path);
+
+        Assert.True(result.Ok, result.Error);
+        Assert.Equal(1200, Image.Identify(path).Width);
+        Assert.Equal(1, nikon.ShotsFired);
+    }
+
+    [Fact]
+    public async Task A_busy_body_is_asked_again()
+    {
+        var nikon = Start();
+        Environment.SetEnvironmentVariable("WPD_STUB_BUSY", "3");
+
+        var result = await nikon.CaptureAsync(Path.Combine(_dir, "shot.jpg"));
+
+        Assert.True(result.Ok, result.Error);
+    }
+
+    [Fact]
+    public async Task A_body_unplugged_after_listing_is_reported_disconnected()
+    {
+        var nikon = Start();
+        Assert.Single(nikon.ListDevices().Devices);
+        Environment.SetEnvironmentVariable("WPD_STUB_UNPLUGGED", "1");
+
+        var result = await nikon.CaptureAsync(Path.Combine(_dir, "shot.jpg"));
+
+        Assert.Equal("camera_disconnected", result.Code);
+        Assert.Contains("débranché", result.Error);
+        Assert.Equal(0, nikon.ShotsFired);
+    }
+
+    [Fact]
+    public async Task Live_view_gives_successive_frames_and_prefocus_holds()
+    {
+        var nikon = Start();
+        Assert.True(nikon.EnsureLiveView(out var error), error);
+
+        var first = await nikon.NextLiveFrameAsync(0, TimeSpan.FromSeconds(10), CancellationToken.None);
+        var second = await nikon.NextLiveFrameAsync(first!.Value.Sequence, TimeSpan.FromSeconds(5), CancellationToken.None);
+
+        Assert.NotEqual(first.Value.Data, second!.Value.Data);
+        Assert.Equal(640, Image.Identify(second.Value.Data).Width);
+        Assert.True(await nikon.PrefocusAsync());
+        nikon.StopLiveView();
+    }
+
+    [Fact]
+    public async Task Exposure_is_read_from_the_body()
+    {
+        var exposure = await Start().ReadExposureAsync();
+
+        Assert.NotNull(exposure);
+        Assert.Equal(("Nikon", "manual", 0.008, "single"), (exposure.Brand, exposure.Mode, exposure.ShutterSeconds, exposure.Focus));
+    }
+
+    [Fact]
+    public async Task Without_windows_portable_devices_the_module_says_so()
+    {
+        var nikon = Start(standIn: "");
+
+        Assert.Contains("(WPD) indisponible", nikon.ListDevices().Error);
+        Assert.Equal("camera_not_found", (await nikon.CaptureAsync(Path.Combine(_dir, "shot.jpg"))).Code);
+    }
+}
