@@ -13,9 +13,7 @@ if [ "$(id -u)" = 0 ]; then
   mkdir -p /tmp/quabetro-print && chmod 1777 /tmp/quabetro-print
   lpadmin -p Quabetro-Test -E -v keep:/tmp/quabetro-print -P stubs/cups/photo-printer.ppd 2>/dev/null
 fi
-mkdir -p stubs/build
-gcc -shared -fPIC -O2 -o stubs/build/libwinspool.drv.so stubs/winspool/winspool.c -lcups
-gcc -shared -fPIC -O2 -o stubs/build/EDSDK.dll.so stubs/edsdk/edsdk.c -ljpeg -lpthread
+stubs/build.sh
 without_stand_ins="${LD_LIBRARY_PATH:-}"
 export LD_LIBRARY_PATH="$PWD/stubs/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 dotnet test Quabetro.Hardware.slnx --filter "Category!=WithoutCanonSdk"

@@ -92,10 +92,14 @@ public sealed class FileLoggerProvider : ILoggerProvider
     }
 
     /// <summary>
-    /// TryAdd also returns false after Dispose has completed adding, so late log calls are silently
-    /// discarded.
+    /// After Dispose has completed adding, TryAdd throws instead of returning false; late log calls are
+    /// silently discarded.
     /// </summary>
-    void Enqueue(string line) => _queue.TryAdd(line);
+    void Enqueue(string line)
+    {
+        try { _queue.TryAdd(line); }
+        catch (InvalidOperationException) { }
+    }
 
     void Drain()
     {

@@ -29,7 +29,12 @@ if (stub)
 }
 else
 {
-    builder.Services.AddSingleton<ICameraService, WindowsCameraService>();
+    builder.Services.AddSingleton<CanonEdsCameraService>();
+    builder.Services.AddSingleton<NikonPtpCameraService>();
+    builder.Services.AddSingleton<SonyPtpCameraService>();
+    builder.Services.AddSingleton<WindowsCameraService>();
+    builder.Services.AddSingleton<CompositeCameraService>();
+    builder.Services.AddSingleton<ICameraService>(sp => sp.GetRequiredService<CompositeCameraService>());
     builder.Services.AddSingleton<IComposeService, ImageSharpComposeService>();
     builder.Services.AddSingleton<IPrintService, DnpPrintService>();
 }
@@ -60,15 +65,33 @@ var print = app.Services.GetRequiredService<IPrintService>();
 var terminal = app.Services.GetRequiredService<IPaymentTerminal>();
 var share = app.Services.GetRequiredService<LocalShareService>();
 
-string CameraBackend() => camera switch
+var composite = camera as CompositeCameraService;
+var canon = app.Services.GetService<CanonEdsCameraService>();
+var canonCaptureTimedOut = false;
+
+string CameraBackend() => composite?.ActiveBackend ?? "stub";
+
+ITetheredCamera? Body(string brand) => composite is null ? null : brand switch
 {
-    WindowsCameraService => "windows-opencv",
-    _ => "stub",
+    "canon" => canon,
+    "nikon" => app.Services.GetRequiredService<NikonPtpCameraService>(),
+    "sony" => app.Services.GetRequiredService<SonyPtpCameraService>(),
+    _ => null,
 };
 
 app.MapGet("/api/health", () => Results.Json(new
 {
-    camera = new { live = camera.GetLiveStatus(), backend = CameraBackend() },
+    camera = new
+    {
+        live = camera.GetLiveStatus(),
+        backend = CameraBackend(),
+        fault = composite?.CameraFault,
+        liveViewError = composite?.LiveViewError,
+        webcamReady = composite?.WebcamReady,
+        canon = new { available = composite?.CanonSdkAvailable, error = composite?.CanonSdkError },
+        nikon = new { available = composite?.NikonAvailable, error = composite?.NikonError },
+        sony = new { available = composite?.SonyAvailable, error = composite?.SonyError, remoteReady = composite?.SonyRemoteReady, remoteError = composite?.SonyRemoteError },
+    },
     printer = print.LiveState(null!),
     terminal = terminal.GetStatus(),
     share = share.Status(),
@@ -98,6 +121,12 @@ app.MapPost("/api/camera/capture", async (CaptureRequest req, CancellationToken 
             return Results.Json(new CaptureResult(false, Error: selected.Error, Code: code), statusCode: CaptureFailure.StatusFor(code));
         }
     }
+    if (composite?.ActiveTethered is { } body && req.SaveToCard is { } toCard) body.SaveToCard = toCard;
+    if (canon is not null)
+    {
+        if (req.ExternalFlash is { } flash) canon.ExternalFlash = flash;
+        if (req.BrightenLive is { } brighten) canon.BrightenLivePreview = brighten;
+    }
     using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
     var capture = camera.CaptureAsync(req.SavePath, req.Mirror ?? false, req.RotationDeg ?? 0, cts.Token);
     if (await Task.WhenAny(capture, Task.Delay(CaptureDeadline.Budget, ct)) != capture)
@@ -105,6 +134,7 @@ app.MapPost("/api/camera/capture", async (CaptureRequest req, CancellationToken 
         var progress = camera as ICaptureProgress;
         var error = CaptureDeadline.Describe(CameraBackend(), progress?.CaptureStage, CaptureDeadline.Budget, progress?.BusyWith);
         cts.Cancel();
+        canonCaptureTimedOut = CameraBackend() == canon?.BackendName;
         app.Logger.LogWarning("[capture] {Error}", error);
         return Results.Json(new CaptureResult(false, Error: error, Code: CaptureDeadline.Code), statusCode: 504);
     }
@@ -112,6 +142,64 @@ app.MapPost("/api/camera/capture", async (CaptureRequest req, CancellationToken 
     if (result.Ok) return Results.Json(result);
     var failure = result.Code ?? CaptureFailure.InferCode(result.Error);
     return Results.Json(result with { Code = failure }, statusCode: CaptureFailure.StatusFor(failure));
+});
+
+app.MapGet("/live/{brand}.mjpg", async (string brand, HttpContext http, CancellationToken ct) =>
+{
+    if (Body(brand) is not { } body) return Results.NotFound();
+    if (!body.EnsureLiveView(out var error)) return Results.Json(new { ok = false, error }, statusCode: 503);
+    var reader = body.RegisterLiveReader();
+    http.Response.ContentType = "multipart/x-mixed-replace; boundary=frame";
+    ulong after = 0;
+    try
+    {
+        while (!ct.IsCancellationRequested && !body.IsLiveReaderSuperseded(reader))
+        {
+            body.KeepLiveViewAlive();
+            if (await body.NextLiveFrameAsync(after, TimeSpan.FromSeconds(2), ct) is not { } frame) continue;
+            after = frame.Sequence;
+            await http.Response.WriteAsync($"--frame\r\nContent-Type: image/jpeg\r\nContent-Length: {frame.Data.Length}\r\n\r\n", ct);
+            await http.Response.Body.WriteAsync(frame.Data, ct);
+            await http.Response.WriteAsync("\r\n", ct);
+            await http.Response.Body.FlushAsync(ct);
+        }
+    }
+    catch (OperationCanceledException)
+    {
+    }
+    return Results.Empty;
+});
+
+app.MapPost("/api/camera/live/stop", () =>
+{
+    Action? stop = composite?.ActiveTethered switch
+    {
+        CanonEdsCameraService c => c.StopLiveView,
+        NikonPtpCameraService n => n.StopLiveView,
+        SonyPtpCameraService s => s.StopLiveView,
+        _ => null,
+    };
+    stop?.Invoke();
+    return Results.Json(new { ok = stop is not null });
+});
+
+app.MapPost("/api/camera/prefocus", async (CancellationToken ct) =>
+    Results.Json(new { ok = composite?.ActiveTethered is { } body && await body.PrefocusAsync(ct) }));
+
+app.MapGet("/api/camera/exposure", async (CancellationToken ct) =>
+    composite?.ActiveTethered is { } body && await body.ReadExposureAsync(ct) is { } exposure
+        ? Results.Json(exposure)
+        : Results.Json(new { error = "Exposition illisible : aucun boîtier piloté ne répond." }, statusCode: 409));
+
+app.MapGet("/api/camera/canon/probe", async (CancellationToken ct) =>
+{
+    if (canon is null) return Results.Json(new CanonProbeResult(false, "camera_not_found", "Canon EDSDK indisponible."), statusCode: 409);
+    if (canonCaptureTimedOut)
+    {
+        canonCaptureTimedOut = false;
+        if (await canon.MuteVerdictAsync(ct) is { } mute) return Results.Json(mute);
+    }
+    return Results.Json(await canon.ProbeAsync(ct));
 });
 
 app.MapPost("/api/captures/purge", async (PurgeCapturesRequest req) =>

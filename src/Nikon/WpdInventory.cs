@@ -39,6 +39,8 @@ internal static class WpdInventory
 
     public static bool IsCanon(WpdDeviceEntry device) => Names(device, "canon");
 
+    public static bool IsSony(WpdDeviceEntry device) => Names(device, "sony");
+
     /// <summary>Le nom de l'appareil sans le mot de la marque qui l'ouvre : « Nikon Z 6 » → « Z 6 ».</summary>
     public static string ModelName(WpdDeviceEntry device)
     {

@@ -9,7 +9,7 @@ namespace Quabetro.Hardware.WpdStandIn;
 
 static class Bodies
 {
-    public static readonly IReadOnlyList<Body> All = [new NikonBody()];
+    public static readonly IReadOnlyList<Body> All = [new NikonBody(), new SonyBody()];
 
     public static Body? Find(string pnpId) => All.FirstOrDefault(b => b.PnpId == pnpId);
 }
@@ -181,4 +181,69 @@ sealed class NikonBody : Body
     }
 
     public override void Close() => _live = false;
+}
+
+/// <summary>A Sony ILCE-7M3 in "PC remote" mode: SDIO handshake, properties read in one block, buttons pressed by
+/// SetControlDeviceB, the shot and the live view served as the objects 0xFFFFC001 and 0xFFFFC002.</summary>
+sealed class SonyBody : Body
+{
+    const uint Shot = 0xFFFFC001;
+    const uint LiveView = 0xFFFFC002;
+
+    byte[]? _photo;
+    int _shots;
+    ushort _focusFound = 1;
+    ushort _destination = 1;
+
+    public override string PnpId => @"\\?\usb#vid_054c&pid_0c34#5032333#{6ac27878-a6fa-4155-ba85-f98f491d4f33}";
+    public override string Manufacturer => "Sony";
+    public override string Model => "ILCE-7M3";
+
+    public override (ushort Code, byte[] Data) Run(ushort op, uint[] p, byte[] data)
+    {
+        var p0 = p.Length > 0 ? p[0] : 0;
+        var value = data.Length >= 2 ? BinaryPrimitives.ReadUInt16LittleEndian(data) : (ushort)0;
+        switch (op)
+        {
+            case 0x9201 when p0 is >= 1 and <= 3: // SdioConnect, phases 1 to 3
+                return (Ok, []);
+            case 0x9202: // SdioGetExtDeviceInfo
+                return (Ok, new Dataset().U16(0x012C).U16Array(0x500A, 0x500E, 0xD20D, 0xD213, 0xD215, 0xD222)
+                    .U16Array(0xD2C1, 0xD2C2).ToArray());
+            case 0x9209: // GetAllDevicePropData: code, type, get/set, enabled, default, current, no form
+                var props = new Dataset().U32(6).U32(0);
+                foreach (var (code, current) in new (ushort, ushort)[]
+                    { (0x500A, 2), (0x500E, 1), (0xD213, _focusFound), (0xD215, (ushort)(_photo is null ? 0 : 0x8001)), (0xD222, _destination) })
+                    props.U16(code).U16(0x0004).U8(0).U8(1).U16(current).U16(current).U8(0);
+                return (Ok, props.U16(0xD20D).U16(0x0006).U8(0).U8(1).U32(0x0001007D).U32(0x0001007D).U8(0).ToArray());
+            case 0x9205 when p0 == 0xD222: // SetControlDeviceA, destination
+                _destination = value;
+                return (Ok, []);
+            case 0x9207 when p0 == 0xD2C1: // SetControlDeviceB, half press
+                _focusFound = (ushort)(value == 2 ? 2 : 1);
+                return (Ok, []);
+            case 0x9207 when p0 == 0xD2C2: // SetControlDeviceB, shutter
+                if (value != 2) return (Ok, []);
+                if (AnswersBusy()) return (Busy, []);
+                _shots++;
+                _photo = Jpeg(1200, 800, movingBar: false);
+                return (Ok, []);
+            case 0x1008 when p0 == Shot && _photo is not null: // GetObjectInfo
+                return (Ok, new Dataset().U32(0).U16(0x3801).U16(0).U32((uint)_photo.Length).Bytes(new byte[40])
+                    .String($"DSC{_shots:00000}.JPG").String("").String("").String("").ToArray());
+            case 0x1009 when p0 == Shot && _photo is not null: // GetObject, the shot
+                var photo = _photo;
+                _photo = null;
+                return (Ok, photo);
+            case 0x1009 when p0 == LiveView: // GetObject, live view: header size and JPEG size, then the frame
+                var frame = Jpeg(640, 424, movingBar: true);
+                return (Ok, new Dataset().U32(16).U32((uint)frame.Length).U32(0).U32(0).Bytes(frame).ToArray());
+            case 0x1008 or 0x1009:
+                return (InvalidObjectHandle, []);
+            default:
+                return (NotSupported, []);
+        }
+    }
+
+    public override void Close() => _focusFound = 1;
 }

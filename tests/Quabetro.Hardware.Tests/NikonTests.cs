@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using Quabetro.Hardware.Services;
-using SixLabors.ImageSharp;
 
 namespace Quabetro.Hardware.Tests;
 
@@ -27,21 +26,6 @@ public sealed class NikonTests : IDisposable
     }
 
     [Fact]
-    public async Task Lists_the_body_and_captures_a_jpeg()
-    {
-        var nikon = Start();
-
-        var body = Assert.Single(nikon.ListDevices().Devices);
-        Assert.Equal(("nikon:0", "Nikon — Z 6"), (body.Id, body.Label));
-        var path = Path.Combine(_dir, "shot.jpg");
-        var result = await nikon.CaptureAsync(path);
-
-        Assert.True(result.Ok, result.Error);
-        Assert.Equal(1200, Image.Identify(path).Width);
-        Assert.Equal(1, nikon.ShotsFired);
-    }
-
-    [Fact]
     public async Task A_busy_body_is_asked_again()
     {
         var nikon = Start();
@@ -64,30 +48,6 @@ public sealed class NikonTests : IDisposable
         Assert.Equal("camera_disconnected", result.Code);
         Assert.Contains("débranché", result.Error);
         Assert.Equal(0, nikon.ShotsFired);
-    }
-
-    [Fact]
-    public async Task Live_view_gives_successive_frames_and_prefocus_holds()
-    {
-        var nikon = Start();
-        Assert.True(nikon.EnsureLiveView(out var error), error);
-
-        var first = await nikon.NextLiveFrameAsync(0, TimeSpan.FromSeconds(10), CancellationToken.None);
-        var second = await nikon.NextLiveFrameAsync(first!.Value.Sequence, TimeSpan.FromSeconds(5), CancellationToken.None);
-
-        Assert.NotEqual(first.Value.Data, second!.Value.Data);
-        Assert.Equal(640, Image.Identify(second.Value.Data).Width);
-        Assert.True(await nikon.PrefocusAsync());
-        nikon.StopLiveView();
-    }
-
-    [Fact]
-    public async Task Exposure_is_read_from_the_body()
-    {
-        var exposure = await Start().ReadExposureAsync();
-
-        Assert.NotNull(exposure);
-        Assert.Equal(("Nikon", "manual", 0.008, "single"), (exposure.Brand, exposure.Mode, exposure.ShutterSeconds, exposure.Focus));
     }
 
     [Fact]

@@ -13,9 +13,12 @@ public class ServiceTests
         using var host = new ServiceHost();
         var (status, health) = await host.Get("/api/health");
         Assert.Equal(200, status);
-        Assert.Equal("windows-opencv", health.GetProperty("camera").GetProperty("backend").GetString());
+        var camera = health.GetProperty("camera");
+        Assert.Equal("canon-edsdk", camera.GetProperty("backend").GetString());
+        Assert.True(camera.GetProperty("canon").GetProperty("available").GetBoolean());
+        Assert.Contains("(WPD) indisponible", camera.GetProperty("nikon").GetProperty("error").GetString());
         var (_, about) = await host.Get("/about");
-        Assert.Equal("windows-opencv", about.GetProperty("camera").GetString());
+        Assert.Equal("canon-edsdk", about.GetProperty("camera").GetString());
     }
 
     [Fact]
@@ -55,7 +58,7 @@ public class ServiceTests
     [Fact]
     public async Task Webcam_capture_with_no_device_answers_not_found()
     {
-        using var host = new ServiceHost();
+        using var host = new ServiceHost(("HARDWARE_CAMERA_DEVICE", "opencv:0"));
         var (status, shot) = await host.Post("/api/camera/capture", new { savePath = host.PathOf("x.jpg"), mirror = false });
         Assert.Equal(503, status);
         Assert.Equal("camera_not_found", shot.GetProperty("code").GetString());
