@@ -1,5 +1,6 @@
 // The simulated camera bodies behind the WPD stand-in, each answering the PTP operations its service sends.
-// Settings: WPD_STUB_BUSY=N makes a body answer "busy" N times to each trigger before it fires.
+// Settings: WPD_STUB_BUSY=N makes a body answer "busy" N times to each trigger before it fires;
+// WPD_STUB_SONY_REMOTE=off makes the Sony body refuse remote control.
 using System.Buffers.Binary;
 using System.Text;
 using SixLabors.ImageSharp;
@@ -20,6 +21,7 @@ abstract class Body
     protected const ushort NotSupported = 0x2005;
     protected const ushort InvalidObjectHandle = 0x2009;
     protected const ushort PropertyNotSupported = 0x200A;
+    protected const ushort AccessDenied = 0x200F;
     protected const ushort Busy = 0x2019;
 
     int _busyAnswered;
@@ -205,8 +207,8 @@ sealed class SonyBody : Body
         var value = data.Length >= 2 ? BinaryPrimitives.ReadUInt16LittleEndian(data) : (ushort)0;
         switch (op)
         {
-            case 0x9201 when p0 is >= 1 and <= 3: // SdioConnect, phases 1 to 3
-                return (Ok, []);
+            case 0x9201 when p0 is >= 1 and <= 3: // SdioConnect, phases 1 to 3; refused when remote control is off
+                return (Environment.GetEnvironmentVariable("WPD_STUB_SONY_REMOTE") == "off" ? AccessDenied : Ok, []);
             case 0x9202: // SdioGetExtDeviceInfo
                 return (Ok, new Dataset().U16(0x012C).U16Array(0x500A, 0x500E, 0xD20D, 0xD213, 0xD215, 0xD222)
                     .U16Array(0xD2C1, 0xD2C2).ToArray());

@@ -106,6 +106,19 @@ public class CameraTests
     }
 
     [Fact]
+    public async Task A_sony_body_refusing_remote_control_is_reported()
+    {
+        using var host = Start(("HARDWARE_CAMERA_DEVICE", "sony:0"), ("WPD_STUB_SONY_REMOTE", "off"));
+
+        var (_, shot) = await host.Post("/api/camera/capture", new { savePath = host.PathOf("shot.jpg") });
+
+        Assert.Equal("remote_rejected", shot.GetProperty("code").GetString());
+        var (_, health) = await host.Get("/api/health");
+        Assert.Equal("remote_rejected", health.GetProperty("camera").GetProperty("fault").GetString());
+        Assert.False(health.GetProperty("camera").GetProperty("sony").GetProperty("remoteReady").GetBoolean());
+    }
+
+    [Fact]
     public async Task A_pinned_webcam_stays_until_unpinned_then_the_canon_is_chosen()
     {
         using var host = Start(("HARDWARE_CAMERA_DEVICE", "opencv:0"));

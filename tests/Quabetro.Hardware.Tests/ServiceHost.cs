@@ -12,7 +12,7 @@ namespace Quabetro.Hardware.Tests;
 public sealed class ServiceHost : IDisposable
 {
     static readonly string[] Settings =
-        ["HARDWARE_STUB", "HARDWARE_PAYMENT", "HARDWARE_PAYMENT_PORT", "HARDWARE_CAMERA_DEVICE", "HARDWARE_PRINTER", "HARDWARE_WPD_STANDIN"];
+        ["HARDWARE_STUB", "HARDWARE_PAYMENT", "HARDWARE_PAYMENT_PORT", "HARDWARE_CAMERA_DEVICE", "HARDWARE_PRINTER", "HARDWARE_WPD_STANDIN", "WPD_STUB_SONY_REMOTE"];
 
     readonly WebApplicationFactory<Program> _factory;
     public HttpClient Client { get; }
