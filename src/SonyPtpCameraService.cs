@@ -355,8 +355,6 @@ public sealed class SonyPtpCameraService : ITetheredCamera, ICameraService, ICap
 
     // --- Visée ---------------------------------------------------------------
 
-    public bool LiveViewRunning => _liveRunning;
-
     public bool EnsureLiveView(out string? error)
     {
         if (!_ready)

@@ -100,7 +100,7 @@ internal struct PROPERTYKEY
     }
 }
 
-/// <summary>PROPVARIANT réduit aux entiers non signés et aux pointeurs que ce code échange.</summary>
+/// <summary>PROPVARIANT réduit aux entiers non signés que ce code échange.</summary>
 [StructLayout(LayoutKind.Explicit, Size = 24)]
 internal struct PROPVARIANT
 {
@@ -108,7 +108,6 @@ internal struct PROPVARIANT
 
     [FieldOffset(0)] public ushort vt;
     [FieldOffset(8)] public uint ulVal;
-    [FieldOffset(8)] public nint pointer;
 
     public static PROPVARIANT FromUInt(uint value) => new() { vt = VT_UI4, ulVal = value };
 }
