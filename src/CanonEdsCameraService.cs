@@ -766,7 +766,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
     {
         // The linked source lets this method cancel the SDK work when an open hangs, without
         // cancelling the caller's token.
-        var abandon = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        using var abandon = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         var task = _sdk!.InvokeAsync(() => work(abandon.Token), abandon.Token);
         while (!task.IsCompleted)
         {
@@ -2780,7 +2780,8 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         _boothDefaultsApplied = false;
         WakeCameraAfterOpen(force: true);
         ApplyBoothDefaultsOnSdkThread(camera);
-        return camera;
+        // WakeCameraAfterOpen may have closed the session and EnsureSaveTo opened a new one.
+        return _camera != IntPtr.Zero ? _camera : camera;
     }
 
     private uint OpenSessionTimed(nint camera, ref long slowestCallMs)

@@ -7,7 +7,7 @@ namespace Quabetro.Hardware.Services;
 /// bruts que CanonEdsCameraService copie du pointeur reçu dans OnCameraEvent.
 /// Plutôt qu'attendre la photo, on regarde si le boîtier annonce avoir réglé la mise au point.
 ///
-/// Mise en page : 5 × UInt32 d'en-tête (section, count, component, reserved, reserved) puis
+/// Mise en page : 5 × UInt32 d'en-tête (imageRect : x, y, largeur, hauteur, puis pointNumber) puis
 /// <c>FocusPointInfo[count]</c> de 32 octets chacun.
 /// </summary>
 public static class CanonFocusInfo

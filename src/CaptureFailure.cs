@@ -70,13 +70,13 @@ public static class CaptureFailure
             var code = InferCode(e.Message);
             if (code != null) return code;
         }
-        // Dernier recours structurel : le type de l'exception suffit à classer.
-        return ex switch
+        // Dernier recours structurel : le type d'une des couches suffit à classer.
+        for (var e = ex; e != null; e = e.InnerException)
         {
-            TimeoutException => NoPhoto,
-            System.IO.IOException => DiskError,
-            _ => null
-        };
+            if (e is TimeoutException) return NoPhoto;
+            if (e is System.IO.IOException) return DiskError;
+        }
+        return null;
     }
 
     /// <summary>

@@ -651,14 +651,16 @@ public sealed class DnpPrintService : IPrintService
         psi.ArgumentList.Add(
             "Get-CimInstance Win32_Printer | Select-Object Name,Default,WorkOffline,PrinterStatus,Network,PortName,DriverName | ConvertTo-Json -Compress");
         using var process = Process.Start(psi) ?? throw new InvalidOperationException("powershell non démarré");
-        // Output is read before waiting so a full stdout pipe cannot stall the process; the
-        // eight-second limit starts only after output closes.
-        var stdout = process.StandardOutput.ReadToEnd();
+        // Both outputs are read while waiting, so a full pipe cannot stall the process and the
+        // eight-second limit still applies.
+        var stdoutRead = process.StandardOutput.ReadToEndAsync();
+        _ = process.StandardError.ReadToEndAsync();
         if (!process.WaitForExit(8000))
         {
             try { process.Kill(entireProcessTree: true); } catch { }
             throw new TimeoutException("énumération imprimantes trop lente");
         }
+        var stdout = stdoutRead.Result;
         if (process.ExitCode != 0)
             throw new InvalidOperationException($"powershell exit {process.ExitCode}");
 
@@ -708,8 +710,8 @@ public sealed class DnpPrintService : IPrintService
         3 => "prête",
         4 => "impression…",
         5 => "préchauffage",
-        6 => "arrêt demandé",
-        7 => "impression stoppée",
+        6 => "impression stoppée",
+        7 => "hors ligne",
         1 => "autre",
         _ => null
     };

@@ -1338,9 +1338,9 @@ public sealed partial class NikonPtpCameraService : ITetheredCamera, ICameraServ
         lock (_inventoryGate)
         {
             _lastEnumeratedAt = DateTime.UtcNow;
-            _lastSeen = candidates;
-            // An empty result does not refresh _lastSeenAt, so a camera seen within DeviceMemory
-            // is still remembered.
+            // An empty result replaces neither the list nor _lastSeenAt, so a camera seen within
+            // DeviceMemory is still remembered.
+            if (candidates.Count > 0 || DateTime.UtcNow - _lastSeenAt >= DeviceMemory) { _lastSeen = candidates; }
             if (candidates.Count > 0) { _lastSeenAt = DateTime.UtcNow; }
         }
         return candidates;

@@ -13,7 +13,7 @@ public static class PaperMatcher
     private static readonly (int Min, int Max) Photo4x6 = (400, 600);
     private static readonly (int Min, int Max) Strip2x6 = (200, 600);
 
-    private static readonly Regex CutName = new(@"2\s*(inch|in\b|""|”|-?pouces?)|\b6\s*[x×]\s*2\b|\b2\s*[x×]\s*6\b|\b2\s*-?\s*up\b|\bcut\b|découpe", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static readonly Regex CutName = new(@"2\s*(inch|in\b|""|”|-?pouces?)|(?<![x×]\s*)\b6\s*[x×]\s*2\b|\b2\s*[x×]\s*6\b|\b2\s*-?\s*up\b|\bcut\b|découpe", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private static readonly Regex NoCutName = new(@"no\s*-?\s*cut|sans\s+découpe", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private static readonly Regex DoubledPhotoName = new(@"(4\s*[x×]\s*6|6\s*[x×]\s*4)\s*[)\]]?\s*[x×]\s*2\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private static readonly Regex StripSheetName = new(@"\bPR\s*\(?\s*4\s*[x×]\s*6\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);

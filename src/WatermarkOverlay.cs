@@ -90,8 +90,8 @@ internal static class WatermarkOverlay
         var band = Color.FromRgba(0, 0, 0, 48);
         image.Mutate(ctx =>
         {
-            // Step is Height / 5, which is zero below 5 px; the loop would then never advance.
-            for (int y = -image.Height; y < image.Height * 2; y += image.Height / 5)
+            // Step is Height / 5, at least 1 px so the loop advances below 5 px.
+            for (int y = -image.Height; y < image.Height * 2; y += Math.Max(1, image.Height / 5))
             {
                 ctx.Fill(band, new SixLabors.ImageSharp.RectangleF(-image.Width, y, image.Width * 3, image.Height / 14));
             }

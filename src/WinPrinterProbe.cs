@@ -13,7 +13,7 @@ internal static class WinPrinterProbe
 
     const uint PrinterAttributeNetwork = 0x00000010;
     const uint PrinterAttributeWorkOffline = 0x00000400;
-    const uint PrinterAllAccess = 0x000F0000 | 0x00000004 | 0x00000030;
+    const uint PrinterAllAccess = 0x000F0000 | 0x00000004 | 0x00000008;
 
     const int ErrorInsufficientBuffer = 122;
     const int JobControlDelete = 5;

@@ -282,9 +282,11 @@ public sealed class WindowsCameraService : ICameraService, ICaptureProgress, IDi
         var openable = ProbeOpenableIndices(refresh);
 
         int selected;
+        bool selectedEverOpened;
         lock (_gate)
         {
             selected = _deviceIndex;
+            selectedEverOpened = _everOpened.Contains(selected);
         }
 
         // List every device that actually opens, not just one invented from
@@ -300,7 +302,7 @@ public sealed class WindowsCameraService : ICameraService, ICaptureProgress, IDi
         }
         // A camera that opened once stays in the list even if a later probe drops
         // it — the admin must not lose their last known choice.
-        if (selected >= 0 && !indices.Contains(selected) && (_everOpened.Contains(selected) || selected < names.Count))
+        if (selected >= 0 && !indices.Contains(selected) && (selectedEverOpened || selected < names.Count))
         {
             indices.Add(selected);
             indices.Sort();
@@ -309,7 +311,7 @@ public sealed class WindowsCameraService : ICameraService, ICaptureProgress, IDi
         var devices = new List<CameraDevice>(indices.Count);
         foreach (var index in indices)
         {
-            var pnpName = index < names.Count ? names[index] : null;
+            var pnpName = index < namesRaw.Count && names.Contains(namesRaw[index]) ? namesRaw[index] : null;
             // Before any probe nothing proves a device unavailable, so every entry is labelled as
             // available.
             var probed = openable.Count > 0 || _cachedProbeAt != DateTime.MinValue
@@ -436,13 +438,15 @@ public sealed class WindowsCameraService : ICameraService, ICaptureProgress, IDi
             using var p = Process.Start(psi);
             if (p is not null)
             {
-                // ReadToEnd returns only when the process closes its output. The 8000 ms wait
-                // applies to the exit after that point.
-                var text = p.StandardOutput.ReadToEnd();
+                // Both outputs are read while waiting, so a full pipe cannot stall the process and the
+                // 8000 ms limit still applies.
+                var textRead = p.StandardOutput.ReadToEndAsync();
+                _ = p.StandardError.ReadToEndAsync();
                 if (!p.WaitForExit(8000))
                 {
                     try { p.Kill(entireProcessTree: true); } catch { }
                 }
+                var text = textRead.Result;
                 // Duplicates collapse case-insensitively; the first spelling and the output order
                 // are kept.
                 var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

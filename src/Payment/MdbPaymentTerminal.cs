@@ -321,6 +321,8 @@ public sealed class MdbPaymentTerminal : IPaymentTerminal, IDisposable
                 // The slot is rolled back so a send that never reached the bus adapter leaves no
                 // open charge to block the next request.
                 _charges.Remove(charge);
+                // The port is let go too, so the tick opens it again.
+                _link.Close();
                 _state = "absent";
                 return TerminalChargeResult.Fail("absent", "Terminal de paiement injoignable.");
             }

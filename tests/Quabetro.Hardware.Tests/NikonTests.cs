@@ -51,6 +51,18 @@ public sealed class NikonTests : IDisposable
     }
 
     [Fact]
+    public void A_body_missed_by_one_listing_is_still_remembered()
+    {
+        var nikon = Start();
+        Assert.Single(nikon.ListDevices().Devices);
+        Environment.SetEnvironmentVariable("WPD_STUB_UNPLUGGED", "1");
+        Assert.Empty(nikon.ListDevices().Devices);
+        Environment.SetEnvironmentVariable("WPD_STUB_UNPLUGGED", null);
+
+        Assert.Single(nikon.ListDevices(refresh: false).Devices);
+    }
+
+    [Fact]
     public async Task Without_windows_portable_devices_the_module_says_so()
     {
         var nikon = Start(standIn: "");

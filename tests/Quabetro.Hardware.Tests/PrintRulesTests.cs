@@ -40,6 +40,8 @@ public class PrintRulesTests
         Assert.Equal("4x6 (2inch cut)", PaperMatcher.Pick(sizes, new PrintMedia("dnp_15x10", "two_up"))!.Name);
         Assert.Equal("2x6", PaperMatcher.Pick(sizes, new PrintMedia("strip_5x15", "single"))!.Name);
         Assert.Null(PaperMatcher.Pick(sizes, new PrintMedia("a5", "single")));
+        var spaced = new List<PaperOption> { new("4 x 6 x 2", 400, 600), new("PR (4x6)", 400, 600) };
+        Assert.Equal("PR (4x6)", PaperMatcher.Pick(spaced, new PrintMedia("dnp_15x10", "two_up"))!.Name);
         Assert.True(PaperMatcher.NeedsLandscape(1800, 1200, 400, 600));
         Assert.False(PaperMatcher.NeedsLandscape(1200, 1800, 400, 600));
     }
