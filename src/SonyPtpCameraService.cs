@@ -278,8 +278,8 @@ public sealed class SonyPtpCameraService : ITetheredCamera, ICameraService, ICap
             if (!ext.Ok) ext = device.ExecuteRead(SonyPtp.OC_SdioGetExtDeviceInfo, SonyPtp.ProtocolV2);
             Check(ext.Code, "Connexion PC à distance (0x9202)");
             Check(device.Execute(SonyPtp.OC_SdioConnect, 3, 0, 0).Code, "Connexion PC à distance (0x9201)");
-            _logger.LogInformation("[sony] session ouverte · protocole {Version} · {Count} réglages",
-                SonyPtp.ParseExtDeviceInfo(ext.Data)?.Version, SonyPtp.ParseExtDeviceInfo(ext.Data)?.Properties.Count);
+            var info = SonyPtp.ParseExtDeviceInfo(ext.Data);
+            _logger.LogInformation("[sony] session ouverte · protocole {Version} · {Count} réglages", info?.Version, info?.Properties.Count);
         }
         catch (SonyCallException ex)
         {
