@@ -861,9 +861,9 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             _logger.LogDebug(ex, "[canon] exposition : pas de boîtier");
             return null;
         }
-        var mode = Read(0x400);   // AEMode
-        var tv = Read(0x406);     // Tv
-        var focus = Read(0x404);  // AFMode
+        var mode = Read(PropID_AEMode);
+        var tv = Read(PropID_Tv);
+        var focus = Read(PropID_AFMode);
         _logger.LogDebug(
             "[canon] exposition · AEMode={Mode} Tv=0x{Tv:X2} AFMode={AfMode}",
             mode, tv ?? 0u, focus);
@@ -892,7 +892,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return "manual";
         }
         // A read error returns null, which callers treat as an unreadable mode.
-        if (EdsGetPropertyData(_camera, 0x404, 0, 4, out uint v) != 0)
+        if (EdsGetPropertyData(_camera, PropID_AFMode, 0, 4, out uint v) != 0)
         {
             return null;
         }
@@ -979,8 +979,8 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return false;
         }
         if (_camera != IntPtr.Zero
-            && EdsGetPropertyData(_camera, 0x50E, 0, 4, out uint evfModeBefore) == 0
-            && EdsGetPropertyData(_camera, 0x507, 0, 4, out uint evfZoomBefore) == 0)
+            && EdsGetPropertyData(_camera, PropID_Evf_AFMode, 0, 4, out uint evfModeBefore) == 0
+            && EdsGetPropertyData(_camera, PropID_Evf_Zoom, 0, 4, out uint evfZoomBefore) == 0)
         {
             _logger.LogInformation(
                 "[canon] préfocus · Evf_AFMode={AfMode} Evf_Zoom={Zoom} evfOn={Evf}",
@@ -994,7 +994,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             // The AdvanceBusyBudget of 500 ms keeps a busy camera from holding the button's wait.
             // AfShouldYield can cut it shorter.
             err = RetryWhileBusy(
-                () => EdsSendCommand(_camera, 0x102, 1),
+                () => EdsSendCommand(_camera, CameraCommand_DoEvfAf, EvfAf_ON),
                 budget: AdvanceBusyBudget,
                 abort: AfShouldYield);
             if (err != 0)
@@ -1044,7 +1044,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             // always released after AwaitFocus below.
             usedShutterHalf = true;
             err = RetryWhileBusy(
-                () => EdsSendCommand(_camera, 4, 1),
+                () => EdsSendCommand(_camera, CameraCommand_PressShutterButton, ShutterButton_Halfway),
                 budget: AdvanceBusyBudget,
                 abort: AfShouldYield);
             if (err == 0)
@@ -1207,7 +1207,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return !_shutterHeld;
         }
         var err = RetryWhileBusy(
-            () => EdsSendCommand(_camera, 4, 0),
+            () => EdsSendCommand(_camera, CameraCommand_PressShutterButton, ShutterButton_OFF),
             budget);
         // The flag is cleared only on success. On failure it keeps its value, so RelaxStaleAf and
         // the capture paths try again later.
@@ -1295,8 +1295,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         {
             return (null, false);
         }
-        // 0x104 : FocusInfo
-        var err = EdsGetPropertySize(_camera, 0x104, 0, out _, out var size);
+        var err = EdsGetPropertySize(_camera, PropID_FocusInfo, 0, out _, out var size);
         // The size is rejected if zero or larger than 256 KiB, so a corrupt size cannot trigger a
         // large allocation.
         if (err != 0 || size == 0 || size > 262_144)
@@ -1304,7 +1303,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return (null, false);
         }
         var data = new byte[(int)size];
-        err = EdsGetPropertyData(_camera, 0x104, 0, (int)size, data);
+        err = EdsGetPropertyData(_camera, PropID_FocusInfo, 0, (int)size, data);
         if (err != 0)
         {
             return (null, false);
@@ -1341,14 +1340,14 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return false;
         }
         var err = RetryWhileBusy(
-            () => EdsSendCommand(_camera, 0x102, 0),
+            () => EdsSendCommand(_camera, CameraCommand_DoEvfAf, EvfAf_OFF),
             budget);
-        // Both error 7 and invalid parameter also clear the lock. The camera will not honour
+        // Both not-supported and invalid parameter also clear the lock. The camera will not honour
         // DoEvfAf, so waiting for it would block captures forever.
-        if (err == 0 || err == 7 || IsInvalidParameter(err))
+        if (err == 0 || err == EDS_ERR_NOT_SUPPORTED || IsInvalidParameter(err))
         {
             _evfAfLocked = false;
-            if (IsInvalidParameter(err) || err == 7)
+            if (IsInvalidParameter(err) || err == EDS_ERR_NOT_SUPPORTED)
             {
                 _evfAfRefused = true;
                 _logger.LogInformation(
@@ -1475,9 +1474,9 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         try
         {
             // Qualité d'image : JPEG grand format, fin.
-            uint quality = 0x0013FF0F;
-            EdsSetPropertyData(camera, 0x100, 0, 4, ref quality);
-            uint saveToErr = toCard ? EnsureSaveTo(3) : 0u;
+            uint quality = ImageQuality_LJF;
+            EdsSetPropertyData(camera, PropID_ImageQuality, 0, 4, ref quality);
+            uint saveToErr = toCard ? EnsureSaveTo(SaveTo_Both) : 0u;
             // EnsureSaveTo may have closed and reopened the session, which leaves the local handle
             // invalid.
             camera = _camera; // EnsureSaveTo a pu rouvrir la session
@@ -1491,7 +1490,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             // transferred to the PC.
             if (!toCard || saveToErr != 0)
             {
-                Check(EnsureSaveTo(2), "SaveTo Host");
+                Check(EnsureSaveTo(SaveTo_Host), "SaveTo Host");
                 camera = _camera;
             }
             // Reports effectively unlimited free space to the camera, so it does not refuse to
@@ -1653,7 +1652,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         }
         // Uses the short 400 ms budget so the transfer wait loop keeps running.
         var err = RetryWhileBusy(
-            () => EdsSendCommand(_camera, 4, 0),
+            () => EdsSendCommand(_camera, CameraCommand_PressShutterButton, ShutterButton_OFF),
             SoftReleaseBudget);
         if (err == 0)
         {
@@ -1669,7 +1668,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         uint current = 0;
         var err = RetryWhileBusy(() =>
         {
-            var e = EdsGetPropertyData(camera, 0xB, 0, 4, out uint read);
+            var e = EdsGetPropertyData(camera, PropID_SaveTo, 0, 4, out uint read);
             if (e == 0)
             {
                 current = read;
@@ -1685,7 +1684,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         return RetryWhileBusy(() =>
         {
             var value = target;
-            return EdsSetPropertyData(camera, 0xB, 0, 4, ref value);
+            return EdsSetPropertyData(camera, PropID_SaveTo, 0, 4, ref value);
         }, PropertyBusyBudget);
     }
 
@@ -1804,11 +1803,11 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             {
                 string? advice = call.Code switch
                 {
-                    36103 => "le boîtier refuse même en photo vers le PC seul : retirez la carte ou formatez-la dans le boîtier",
-                    36104 => "le boîtier refuse même en photo vers le PC seul : déverrouillez la carte ou retirez-la",
-                    36102 => NoCardOperatorAdvice,
-                    97 => CameraNotAwakeAdvice,
-                    129 or 8217 when call.Message.Contains("SaveTo", StringComparison.Ordinal)
+                    EDS_ERR_TAKE_PICTURE_CARD_NG => "le boîtier refuse même en photo vers le PC seul : retirez la carte ou formatez-la dans le boîtier",
+                    EDS_ERR_TAKE_PICTURE_CARD_PROTECT_NG => "le boîtier refuse même en photo vers le PC seul : déverrouillez la carte ou retirez-la",
+                    EDS_ERR_TAKE_PICTURE_NO_CARD_NG => NoCardOperatorAdvice,
+                    EDS_ERR_INVALID_HANDLE => CameraNotAwakeAdvice,
+                    EDS_ERR_DEVICE_BUSY or EDS_ERR_PTP_DEVICE_BUSY when call.Message.Contains("SaveTo", StringComparison.Ordinal)
                         || call.Message.Contains("Evf_", StringComparison.Ordinal) => CameraNotAwakeAdvice,
                     _ => null,
                 };
@@ -1850,15 +1849,15 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             _logger.LogDebug(
                 "[canon] carte · type={Type} accès=0x{Access:X} libre={Free} / {Max} octets",
                 vol.StorageType, vol.Access, vol.FreeSpaceInBytes, vol.MaxCapacity);
-            if (vol.StorageType == 0)
+            if (vol.StorageType == StorageType_None)
             {
                 return "missing";
             }
-            if (vol.Access == uint.MaxValue)
+            if (vol.Access == VolumeAccess_Error)
             {
                 return "unreadable";
             }
-            if (vol.Access == 0)
+            if (vol.Access == VolumeAccess_Read)
             {
                 return "locked";
             }
@@ -1900,7 +1899,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
     private static bool IsCardError(uint code)
     {
         // Card errors that the retry avoids by saving to the PC only.
-        return code is 36102 or 36103 or 36104;
+        return code is EDS_ERR_TAKE_PICTURE_NO_CARD_NG or EDS_ERR_TAKE_PICTURE_CARD_NG or EDS_ERR_TAKE_PICTURE_CARD_PROTECT_NG;
     }
 
     private uint TakePicture(nint camera)
@@ -1980,7 +1979,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         }
         // Focus failure or busy falls back to a trigger without AF. A photo out of focus is
         // preferred to no photo.
-        if (err == 36097 || IsBusy(err))
+        if (err == EDS_ERR_TAKE_PICTURE_AF_NG || IsBusy(err))
         {
             _logger.LogInformation(
                 "[canon] AF / busy au déclenchement ({Error}, {Context}) — photo sans autofocus",
@@ -1998,14 +1997,14 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         }
         // A busy or AF failure that persists with no card present is reported as the no-card code.
         // The advice and IsCardError then apply.
-        if (err != 0 && (IsBusy(err) || err == 36097))
+        if (err != 0 && (IsBusy(err) || err == EDS_ERR_TAKE_PICTURE_AF_NG))
         {
             if (ReadCardOnSdkThread(camera) == "missing")
             {
                 _logger.LogWarning(
                     "[canon] échec déclenchement ({Error}) sans carte SD — {Advice}",
                     EdsNative.FormatError(err), NoCardOperatorAdvice);
-                return 36102;
+                return EDS_ERR_TAKE_PICTURE_NO_CARD_NG;
             }
         }
         return err;
@@ -2024,7 +2023,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             // A disconnect ends the wait at once instead of using up the timeout.
             if (_cameraGone)
             {
-                throw new InvalidOperationException(EdsNative.FormatError(193));
+                throw new InvalidOperationException(EdsNative.FormatError(EDS_ERR_COMM_DISCONNECTED));
             }
             var now = Environment.TickCount64;
             if (now >= deadlineTick)
@@ -2063,7 +2062,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         {
             return TakePictureLegacyCommand(camera);
         }
-        if (err == 36097 || IsBusy(err))
+        if (err == EDS_ERR_TAKE_PICTURE_AF_NG || IsBusy(err))
         {
             _logger.LogInformation(
                 "[canon] AF / busy au repli ({Error}, {Context}) — photo sans autofocus",
@@ -2084,7 +2083,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         ResetShutterButton(BusyRetryBudget);
         // Legacy trigger used when PressShutterButton is unsupported. With this command the SDK
         // handles AF.
-        var err = RetryWhileBusy(() => EdsSendCommand(camera, 0, 0), PropertyBusyBudget);
+        var err = RetryWhileBusy(() => EdsSendCommand(camera, CameraCommand_TakePicture, 0), PropertyBusyBudget);
         if (err == 0)
         {
             _logger.LogInformation(
@@ -2153,7 +2152,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return new LiveViewAfResult(LiveViewAfOutcome.Unavailable, 0);
         }
         var started = Environment.TickCount64;
-        var err = RetryWhileBusy(() => EdsSendCommand(_camera, 0x102, 1), AdvanceBusyBudget);
+        var err = RetryWhileBusy(() => EdsSendCommand(_camera, CameraCommand_DoEvfAf, EvfAf_ON), AdvanceBusyBudget);
         if (err != 0)
         {
             if (IsEvfAfUnsupported(err))
@@ -2214,13 +2213,13 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return;
         }
         // Demi-appui sans AF puis relâchement.
-        RetryWhileBusy(() => EdsSendCommand(_camera, 4, 0x10001), budget ?? BusyRetryBudget);
+        RetryWhileBusy(() => EdsSendCommand(_camera, CameraCommand_PressShutterButton, ShutterButton_Halfway_NonAF), budget ?? BusyRetryBudget);
         ReleaseShutterButton(budget);
     }
 
     private uint PressShutterWithAf(nint camera)
     {
-        var err = RetryWhileBusy(() => EdsSendCommand(camera, 4, 1), BusyRetryBudget);
+        var err = RetryWhileBusy(() => EdsSendCommand(camera, CameraCommand_PressShutterButton, ShutterButton_Halfway), BusyRetryBudget);
         if (err != 0)
         {
             ReleaseShutterButton(BusyRetryBudget);
@@ -2229,7 +2228,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
                 return err;
             }
             // Busy is turned into the AF-failure code, so callers take the no-AF fallback on both.
-            return IsBusy(err) ? 36097u : err;
+            return IsBusy(err) ? EDS_ERR_TAKE_PICTURE_AF_NG : err;
         }
         _shutterHeld = true;
         // Waits from this moment for a maximum of 2.5 s. An unknown focus (null) still goes on to
@@ -2239,9 +2238,9 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         if (focus == false)
         {
             ReleaseShutterButton(ReleaseBudget);
-            return 36097;
+            return EDS_ERR_TAKE_PICTURE_AF_NG;
         }
-        var full = RetryWhileBusy(() => EdsSendCommand(camera, 4, 3), BusyRetryBudget);
+        var full = RetryWhileBusy(() => EdsSendCommand(camera, CameraCommand_PressShutterButton, ShutterButton_Completely), BusyRetryBudget);
         if (full == 0)
         {
             return full;
@@ -2260,7 +2259,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
                 EdsNative.FormatError(err), CaptureContext());
             // Invalid parameter is kept so the legacy fallback can still be detected. Any other
             // refusal is reported as an AF failure.
-            return IsInvalidParameter(err) ? err : 36097u;
+            return IsInvalidParameter(err) ? err : EDS_ERR_TAKE_PICTURE_AF_NG;
         }
         _logger.LogInformation(
             "[canon] AF en échec — photo prise sans autofocus ({Context})",
@@ -2271,7 +2270,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
     private uint PressShutterWithoutAf(nint camera, TimeSpan? busyBudget = null)
     {
         // Appui complet sans AF.
-        var err = RetryWhileBusy(() => EdsSendCommand(camera, 4, 0x10003), busyBudget);
+        var err = RetryWhileBusy(() => EdsSendCommand(camera, CameraCommand_PressShutterButton, ShutterButton_Completely_NonAF), busyBudget);
         if (err == 0)
         {
             _shutterHeld = true;
@@ -2282,7 +2281,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
     private string CaptureContext()
     {
         uint? mode = null;
-        if (_camera != IntPtr.Zero && EdsGetPropertyData(_camera, 0x400, 0, 4, out uint value) == 0)
+        if (_camera != IntPtr.Zero && EdsGetPropertyData(_camera, PropID_AEMode, 0, 4, out uint value) == 0)
         {
             mode = value;
         }
@@ -2309,8 +2308,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
 
     private uint OnObjectEvent(uint inEvent, nint inRef, nint inContext)
     {
-        // DirItemRequestTransfer
-        if (inEvent == 0x208)
+        if (inEvent == ObjectEvent_DirItemRequestTransfer)
         {
             // A zero reference is ignored and never queued.
             if (inRef == IntPtr.Zero)
@@ -2341,11 +2339,11 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
     /// </summary>
     private uint OnStateEvent(uint inEvent, uint inEventData, nint inContext)
     {
-        if (inEvent == 0x301)
+        if (inEvent == StateEvent_Shutdown)
         {
             _cameraGone = true;
         }
-        else if (inEvent == 0x303)
+        else if (inEvent == StateEvent_WillSoonShutDown)
         {
             _shutdownSoon = true;
         }
@@ -2377,7 +2375,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             _shutdownSoon = false;
             if (_camera != IntPtr.Zero)
             {
-                var err = EdsSendCommand(_camera, 1, 0);
+                var err = EdsSendCommand(_camera, CameraCommand_ExtendShutDownTimer, 0);
                 if (err == 0)
                 {
                     _lastKeepAwakeAt = Environment.TickCount64;
@@ -2697,7 +2695,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
                 {
                     throw new CanonUnresponsiveException();
                 }
-                throw new InvalidOperationException(EdsNative.FormatError(128));
+                throw new InvalidOperationException(EdsNative.FormatError(EDS_ERR_DEVICE_NOT_FOUND));
             }
             if (index >= count)
             {
@@ -2755,7 +2753,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         Op("session : gestionnaires d'événements");
         // The object handler is required, since transfers arrive through it. On failure the
         // session is closed and released before throwing.
-        var objectErr = EdsSetObjectEventHandler(camera, 0x200, _objectHandler, IntPtr.Zero);
+        var objectErr = EdsSetObjectEventHandler(camera, ObjectEvent_All, _objectHandler, IntPtr.Zero);
         if (objectErr != 0)
         {
             EdsCloseSession(camera);
@@ -2764,7 +2762,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         }
         // The state handler is optional. Without it, presence polling and error codes still detect
         // a disconnect.
-        var stateErr = EdsSetCameraStateEventHandler(camera, 0x300, _stateHandler, IntPtr.Zero);
+        var stateErr = EdsSetCameraStateEventHandler(camera, StateEvent_All, _stateHandler, IntPtr.Zero);
         if (stateErr != 0)
         {
             _logger.LogDebug(
@@ -2858,14 +2856,13 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
 
     private static string? DescribePower(nint camera)
     {
-        // 0x8 : BatteryLevel
-        if (EdsGetPropertyData(camera, 0x8, 0, 4, out uint level) != 0)
+        if (EdsGetPropertyData(camera, PropID_BatteryLevel, 0, 4, out uint level) != 0)
         {
             return null;
         }
         // MaxValue is reported as mains power. Other values above 100 are not percentages and give
         // null.
-        if (level == uint.MaxValue)
+        if (level == BatteryLevel_AC)
         {
             return "secteur";
         }
@@ -2887,7 +2884,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             }
             return $"0x{value:X}";
         }
-        return "BatteryLevel=" + Read(camera, 0x8) + " BatteryQuality=" + Read(camera, 0x10);
+        return "BatteryLevel=" + Read(camera, PropID_BatteryLevel) + " BatteryQuality=" + Read(camera, PropID_BatteryQuality);
     }
 
     private void ApplyBoothDefaultsOnSdkThread(nint camera)
@@ -2898,7 +2895,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         {
             return;
         }
-        uint saveTo = SaveToCard ? 3u : 2u;
+        uint saveTo = SaveToCard ? SaveTo_Both : SaveTo_Host;
         var saveToErr = EnsureSaveTo(saveTo);
         camera = _camera != IntPtr.Zero ? _camera : camera;
         if (saveToErr != 0)
@@ -2921,7 +2918,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
                 EdsNative.FormatError(capacityErr));
         }
         DisableAutoPowerOff(camera);
-        EdsSendCommand(camera, 1, 0);
+        EdsSendCommand(camera, CameraCommand_ExtendShutDownTimer, 0);
         _logger.LogInformation(
             "[canon] boîtier prêt · {Context} · alimentation : {Power}",
             CaptureContext(), DescribePower(camera) ?? "non indiquée");
@@ -2945,8 +2942,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         };
 
         Op("réglages automatiques : extinction auto");
-        // 0x0100045E : AutoPowerOffSetting
-        var readErr = EdsGetPropertyData(camera, 0x0100045E, 0, 4, out uint before);
+        var readErr = EdsGetPropertyData(camera, PropID_AutoPowerOffSetting, 0, 4, out uint before);
         // 0 already means disabled, so nothing is written.
         if (readErr == 0 && before == 0)
         {
@@ -2954,7 +2950,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return;
         }
         var was = readErr == 0 ? Seconds(before) : "illisible (" + EdsNative.FormatError(readErr) + ")";
-        if (EdsGetPropertyDesc(camera, 0x0100045E, out var desc) == 0 && desc.NumElements > 0)
+        if (EdsGetPropertyDesc(camera, PropID_AutoPowerOffSetting, out var desc) == 0 && desc.NumElements > 0)
         {
             var options = desc.PropDesc;
             // If the camera's list of allowed values does not include 0, no write is attempted,
@@ -2971,7 +2967,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         var setErr = RetryWhileBusy(() =>
         {
             uint off = 0;
-            return EdsSetPropertyData(camera, 0x0100045E, 0, 4, ref off);
+            return EdsSetPropertyData(camera, PropID_AutoPowerOffSetting, 0, 4, ref off);
         }, BusyRetryBudget);
         if (setErr != 0)
         {
@@ -2980,7 +2976,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
                 EdsNative.FormatError(setErr), was, AutoPowerOffMenuAdvice(setErr));
             return;
         }
-        var checkErr = EdsGetPropertyData(camera, 0x0100045E, 0, 4, out uint after);
+        var checkErr = EdsGetPropertyData(camera, PropID_AutoPowerOffSetting, 0, 4, out uint after);
         // The value is read back because some bodies accept the write but keep their value.
         if (checkErr == 0 && after != 0)
         {
@@ -2994,7 +2990,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
 
     private static string AutoPowerOffMenuAdvice(uint setErr)
     {
-        return setErr is 7 or 9
+        return setErr is EDS_ERR_NOT_SUPPORTED or EDS_ERR_PROTECTION_VIOLATION
             ? "Réglage protégé sur ce boîtier : une fois pour toutes, MENU › onglet Configuration (clé jaune) › « Arrêt auto » › Désactivé. En attendant, la borne le tient éveillé tant qu'elle tourne"
             : "Mettez « Arrêt auto » sur Désactivé dans le menu du boîtier";
     }
@@ -3072,7 +3068,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             var code = ErrorCodeOf(ex) ?? "camera_disconnected";
             return new CanonProbeResult(false, code, WithCaptureAdvice(ex), null, holders, _manualHintShown, _boothDefaultsApplied);
         }
-        var err = EdsGetPropertyData(camera, 0x400, 0, 4, out uint _);
+        var err = EdsGetPropertyData(camera, PropID_AEMode, 0, 4, out uint _);
         var card = ReadCardOnSdkThread(camera);
         if (err != 0)
         {
@@ -3101,7 +3097,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         }
         // A pause before the first command, because a freshly opened session can answer busy.
         EdsdkThread.SleepPumping(SessionOpenSettleMs);
-        var err = RetryWhileBusy(() => EdsSendCommand(_camera, 1, 0), BusyRetryBudget);
+        var err = RetryWhileBusy(() => EdsSendCommand(_camera, CameraCommand_ExtendShutDownTimer, 0), BusyRetryBudget);
         if (err == 0)
         {
             _lastKeepAwakeAt = Environment.TickCount64;
@@ -3111,10 +3107,10 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             _logger.LogInformation("[canon] réveil après session : ExtShutDown encore occupé — demi-appui NonAF");
             // On a busy camera, a half-press without AF and then a release wakes it before the
             // command is sent again.
-            RetryWhileBusy(() => EdsSendCommand(_camera, 4, 0x10001), BusyRetryBudget);
+            RetryWhileBusy(() => EdsSendCommand(_camera, CameraCommand_PressShutterButton, ShutterButton_Halfway_NonAF), BusyRetryBudget);
             ReleaseShutterButton(BusyRetryBudget);
             EdsdkThread.SleepPumping(SessionOpenSettleMs);
-            err = EdsSendCommand(_camera, 1, 0);
+            err = EdsSendCommand(_camera, CameraCommand_ExtendShutDownTimer, 0);
             if (err == 0)
             {
                 _lastKeepAwakeAt = Environment.TickCount64;
@@ -3151,7 +3147,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         var deadline = Environment.TickCount64 + (long)ReadyProbeBudget.TotalMilliseconds;
         while (true)
         {
-            var err = EdsGetPropertyData(camera, 0x400, 0, 4, out uint _);
+            var err = EdsGetPropertyData(camera, PropID_AEMode, 0, 4, out uint _);
             if (err == 0)
             {
                 return;
@@ -3227,7 +3223,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         {
             return;
         }
-        var err = EdsSendCommand(_camera, 1, 0);
+        var err = EdsSendCommand(_camera, CameraCommand_ExtendShutDownTimer, 0);
         // Busy is retried on the next tick without moving the timer.
         if (IsBusy(err))
         {
@@ -3443,13 +3439,11 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         {
             return;
         }
-        // 0x507 : Evf_Zoom, 1 = Fit
-        if (EdsGetPropertyData(_camera, 0x507, 0, 4, out uint zoom) != 0)
+        if (EdsGetPropertyData(_camera, PropID_Evf_Zoom, 0, 4, out uint zoom) != 0)
         {
             return;
         }
-        // 1 is Fit, so nothing needs to change.
-        if (zoom == 1)
+        if (zoom == EvfZoom_Fit)
         {
             return;
         }
@@ -3485,19 +3479,17 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
     {
         Op("démarrage de la visée (Evf_OutputDevice)");
         var camera = EnsureSession(true);
-        // 0x501 : Evf_Mode
         uint evfMode = 1;
         // A refused mode is not fatal. The output device below decides whether live view starts.
-        var modeErr = EdsSetPropertyData(camera, 0x501, 0, 4, ref evfMode);
+        var modeErr = EdsSetPropertyData(camera, PropID_Evf_Mode, 0, 4, ref evfMode);
         if (modeErr != 0)
         {
             _logger.LogDebug("[canon] Evf_Mode refusé : {Err}", EdsNative.FormatError(modeErr));
         }
-        // 0x500 : Evf_OutputDevice, bit 2 = PC
         uint device = 0;
         var readErr = RetryWhileBusy(() =>
         {
-            var e = EdsGetPropertyData(camera, 0x500, 0, 4, out uint read);
+            var e = EdsGetPropertyData(camera, PropID_Evf_OutputDevice, 0, 4, out uint read);
             if (e == 0)
             {
                 device = read;
@@ -3506,11 +3498,11 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         }, EvfPropertyBusyBudget);
         Check(readErr, "Evf_OutputDevice (lecture)");
         // OR-ing keeps the outputs already set, such as the camera's own screen.
-        device |= 2;
+        device |= EvfOutputDevice_PC;
         var setErr = RetryWhileBusy(() =>
         {
             var value = device;
-            return EdsSetPropertyData(camera, 0x500, 0, 4, ref value);
+            return EdsSetPropertyData(camera, PropID_Evf_OutputDevice, 0, 4, ref value);
         }, EvfPropertyBusyBudget);
         Check(setErr, "Evf_OutputDevice (PC)");
         ConfigureEvfAfAndZoom(camera);
@@ -3538,25 +3530,24 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return EdsSetPropertyData(camera, propId, 0, 4, ref value);
         }
 
-        // 0x50E : Evf_AFMode (0 = Quick, 1 = Live, 2 = LiveFace)
-        var afErr = Get(0x50E, out var afMode);
+        var afErr = Get(PropID_Evf_AFMode, out var afMode);
         if (afErr == 0)
         {
             // LiveFace is preferred. Live is tried only when coming from Quick, where DoEvfAf can
             // flip the mirror.
-            if (afMode != 2)
+            if (afMode != EvfAFMode_LiveFace)
             {
-                var wasQuick = afMode == 0;
-                uint wanted = 2;
-                var setErr = RetryWhileBusy(() => Set(0x50E, wanted), EvfPropertyBusyBudget);
+                var wasQuick = afMode == EvfAFMode_Quick;
+                uint wanted = EvfAFMode_LiveFace;
+                var setErr = RetryWhileBusy(() => Set(PropID_Evf_AFMode, wanted), EvfPropertyBusyBudget);
                 if (setErr != 0 && wasQuick)
                 {
-                    wanted = 1;
-                    setErr = RetryWhileBusy(() => Set(0x50E, wanted), EvfPropertyBusyBudget);
+                    wanted = EvfAFMode_Live;
+                    setErr = RetryWhileBusy(() => Set(PropID_Evf_AFMode, wanted), EvfPropertyBusyBudget);
                 }
-                Get(0x50E, out var afterMode);
+                Get(PropID_Evf_AFMode, out var afterMode);
                 // A set that appears accepted but still reads Quick counts as failed.
-                if (setErr == 0 && afterMode != 0)
+                if (setErr == 0 && afterMode != EvfAFMode_Quick)
                 {
                     _logger.LogInformation(
                         wasQuick
@@ -3582,20 +3573,19 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
                 _logger.LogDebug("[canon] Evf_AFMode=LiveFace");
             }
         }
-        else if (afErr != 7 && !IsInvalidParameter(afErr))
+        else if (afErr != EDS_ERR_NOT_SUPPORTED && !IsInvalidParameter(afErr))
         {
             _logger.LogDebug("[canon] Evf_AFMode illisible : {Err}", EdsNative.FormatError(afErr));
         }
 
-        // 0x507 : Evf_Zoom, 1 = Fit
-        var zoomErr = Get(0x507, out var zoom);
+        var zoomErr = Get(PropID_Evf_Zoom, out var zoom);
         if (zoomErr == 0)
         {
-            if (zoom != 1)
+            if (zoom != EvfZoom_Fit)
             {
-                var setErr = RetryWhileBusy(() => Set(0x507, 1), EvfPropertyBusyBudget);
-                Get(0x507, out var zoomAfter);
-                if (setErr == 0 && zoomAfter == 1)
+                var setErr = RetryWhileBusy(() => Set(PropID_Evf_Zoom, EvfZoom_Fit), EvfPropertyBusyBudget);
+                Get(PropID_Evf_Zoom, out var zoomAfter);
+                if (setErr == 0 && zoomAfter == EvfZoom_Fit)
                 {
                     _logger.LogInformation(
                         "[canon] Evf_Zoom {Before}× → Fit — cadre entier (plus de crop numérique)",
@@ -3611,7 +3601,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return;
         }
         // Errors that mean unsupported are not logged.
-        if (zoomErr != 7 && !IsInvalidParameter(zoomErr))
+        if (zoomErr != EDS_ERR_NOT_SUPPORTED && !IsInvalidParameter(zoomErr))
         {
             _logger.LogDebug("[canon] Evf_Zoom illisible : {Err}", EdsNative.FormatError(zoomErr));
         }
@@ -3638,16 +3628,16 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             return false;
         }
         // Only manual mode is considered. Otherwise the camera exposes the preview itself.
-        if (EdsGetPropertyData(camera, 0x400, 0, 4, out uint mode) != 0 || mode != 3)
+        if (EdsGetPropertyData(camera, PropID_AEMode, 0, 4, out uint mode) != 0 || mode != 3)
         {
             return false;
         }
-        if (EdsGetPropertyData(camera, 0x406, 0, 4, out uint tv) != 0 || tv < 0x70)
+        if (EdsGetPropertyData(camera, PropID_Tv, 0, 4, out uint tv) != 0 || tv < 0x70)
         {
             return false;
         }
         // Unreadable ISO with manual mode and a fast speed is assumed dark.
-        if (EdsGetPropertyData(camera, 0x402, 0, 4, out uint iso) != 0)
+        if (EdsGetPropertyData(camera, PropID_ISOSpeed, 0, 4, out uint iso) != 0)
         {
             return true;
         }
@@ -3678,30 +3668,30 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
 
     private bool TryDisableExposureSimulation(nint camera)
     {
-        var readErr = EdsGetPropertyData(camera, 0x0100050D, 0, 4, out uint before);
-        if (readErr == 0 && before == 0)
+        var readErr = EdsGetPropertyData(camera, PropID_ExposureSimMode, 0, 4, out uint before);
+        if (readErr == 0 && before == ExposureSimMode_Off)
         {
             _logger.LogDebug("[canon] simulation d'exposition déjà coupée");
             return true;
         }
         // These read errors mean unsupported, so the ISO fallback is used.
-        if (readErr is 7 or 9 or 96)
+        if (readErr is EDS_ERR_NOT_SUPPORTED or EDS_ERR_PROTECTION_VIOLATION or EDS_ERR_INVALID_PARAMETER)
         {
             return false;
         }
         var setErr = RetryWhileBusy(() =>
         {
-            uint off = 0;
-            return EdsSetPropertyData(camera, 0x0100050D, 0, 4, ref off);
+            uint off = ExposureSimMode_Off;
+            return EdsSetPropertyData(camera, PropID_ExposureSimMode, 0, 4, ref off);
         }, EvfPropertyBusyBudget);
         switch (setErr)
         {
-            case 7:
-            case 9:
-            case 96:
+            case EDS_ERR_NOT_SUPPORTED:
+            case EDS_ERR_PROTECTION_VIOLATION:
+            case EDS_ERR_INVALID_PARAMETER:
                 return false;
             case 0:
-                var checkErr = EdsGetPropertyData(camera, 0x0100050D, 0, 4, out uint after);
+                var checkErr = EdsGetPropertyData(camera, PropID_ExposureSimMode, 0, 4, out uint after);
                 if (checkErr == 0 && after != 0)
                 {
                     _logger.LogDebug(
@@ -3723,8 +3713,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
 
     private void TryRaiseIsoForLivePreview(nint camera)
     {
-        // 0x402 : ISOSpeed
-        if (EdsGetPropertyData(camera, 0x402, 0, 4, out uint current) != 0)
+        if (EdsGetPropertyData(camera, PropID_ISOSpeed, 0, 4, out uint current) != 0)
         {
             _logger.LogDebug("[canon] ISO illisible — aperçu live non éclairci");
             return;
@@ -3744,7 +3733,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         var err = RetryWhileBusy(() =>
         {
             var value = wanted;
-            return EdsSetPropertyData(camera, 0x402, 0, 4, ref value);
+            return EdsSetPropertyData(camera, PropID_ISOSpeed, 0, 4, ref value);
         }, EvfPropertyBusyBudget);
         if (err != 0)
         {
@@ -3762,7 +3751,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
     private static uint? PickBrighterIso(nint camera, uint current)
     {
         const uint target = 0x68;
-        if (EdsGetPropertyDesc(camera, 0x402, out var desc) == 0 && desc.NumElements > 0)
+        if (EdsGetPropertyDesc(camera, PropID_ISOSpeed, out var desc) == 0 && desc.NumElements > 0)
         {
             var options = desc.PropDesc;
             if (options is not null)
@@ -3806,7 +3795,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         var err = RetryWhileBusy(() =>
         {
             var value = iso;
-            return EdsSetPropertyData(camera, 0x402, 0, 4, ref value);
+            return EdsSetPropertyData(camera, PropID_ISOSpeed, 0, 4, ref value);
         }, EvfPropertyBusyBudget);
         if (err == 0)
         {
@@ -3834,11 +3823,11 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         _exposureSimDisabledForLive = false;
         if (_evfAfLocked && _camera != IntPtr.Zero)
         {
-            var err = EdsSendCommand(_camera, 0x102, 0);
-            if (err == 0 || err == 7 || IsInvalidParameter(err))
+            var err = EdsSendCommand(_camera, CameraCommand_DoEvfAf, EvfAf_OFF);
+            if (err == 0 || err == EDS_ERR_NOT_SUPPORTED || IsInvalidParameter(err))
             {
                 _evfAfLocked = false;
-                if (IsInvalidParameter(err) || err == 7)
+                if (IsInvalidParameter(err) || err == EDS_ERR_NOT_SUPPORTED)
                 {
                     _evfAfRefused = true;
                 }
@@ -3858,13 +3847,13 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         }
         try
         {
-            if (EdsGetPropertyData(_camera, 0x500, 0, 4, out uint device) != 0)
+            if (EdsGetPropertyData(_camera, PropID_Evf_OutputDevice, 0, 4, out uint device) != 0)
             {
                 return;
             }
             // Clears only the PC output and leaves the others as they were.
-            device &= ~2u;
-            EdsSetPropertyData(_camera, 0x500, 0, 4, ref device);
+            device &= ~EvfOutputDevice_PC;
+            EdsSetPropertyData(_camera, PropID_Evf_OutputDevice, 0, 4, ref device);
         }
         catch (Exception ex)
         {
@@ -3892,8 +3881,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
                 return null;
             }
             var err = EdsDownloadEvfImage(_camera, image);
-            // 0xA102 : image de visée pas encore prête
-            if (err == 0xA102 || IsBusy(err))
+            if (err == EDS_ERR_OBJECT_NOTREADY || IsBusy(err))
             {
                 return null;
             }
@@ -4136,13 +4124,13 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
     /// <summary>
     /// Busy codes retried by RetryWhileBusy. Everything else ends a retry loop.
     /// </summary>
-    private static bool IsBusy(uint err) => err == 0x81 || err == 0x2019;
+    private static bool IsBusy(uint err) => err == EDS_ERR_DEVICE_BUSY || err == EDS_ERR_PTP_DEVICE_BUSY;
 
-    private static bool IsInvalidHandle(uint err) => err == 0x61;
+    private static bool IsInvalidHandle(uint err) => err == EDS_ERR_INVALID_HANDLE;
 
-    private static bool IsInvalidParameter(uint err) => err == 0x60;
+    private static bool IsInvalidParameter(uint err) => err == EDS_ERR_INVALID_PARAMETER;
 
-    private static bool IsEvfAfUnsupported(uint err) => err == 7 || IsInvalidParameter(err);
+    private static bool IsEvfAfUnsupported(uint err) => err == EDS_ERR_NOT_SUPPORTED || IsInvalidParameter(err);
 
     private bool EvfBusyWasRecent() =>
         _evfLastBusyAt != 0 && Environment.TickCount64 - _evfLastBusyAt < EvfBusyRecentMs;
@@ -4157,12 +4145,12 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         }
     }
 
-    private static bool IsPortInUse(uint err) => err == 0xC0;
+    private static bool IsPortInUse(uint err) => err == EDS_ERR_COMM_PORT_IS_IN_USE;
 
     /// <summary>
     /// Codes treated as a lost camera. Invalid handle is included.
     /// </summary>
-    private static bool IsCameraGone(uint err) => err is 0x61 or 0x80 or 0xC1 or 0x2003;
+    private static bool IsCameraGone(uint err) => err is EDS_ERR_INVALID_HANDLE or EDS_ERR_DEVICE_NOT_FOUND or EDS_ERR_COMM_DISCONNECTED or EDS_ERR_SESSION_NOT_OPEN;
 
     /// <summary>
     /// Code d'erreur court remonté à l'interface.
@@ -4216,7 +4204,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
         }
         var context = CaptureContext();
         // Only expected refusals are logged here. The exception is thrown for every non-zero code.
-        if (IsBusy(err) || IsPortInUse(err) || IsInvalidHandle(err) || err == 36097)
+        if (IsBusy(err) || IsPortInUse(err) || IsInvalidHandle(err) || err == EDS_ERR_TAKE_PICTURE_AF_NG)
         {
             _logger.LogWarning(
                 "[canon] {Step} refusé ({Error}) — {Context} shutterHeld={Shutter} evfAf={Af} evfOn={Evf} session={Session}{Advice}",
