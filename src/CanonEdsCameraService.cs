@@ -714,7 +714,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
 
                 // Gives the camera time to settle after CloseSession in the failed attempt, before
                 // a fresh session is opened.
-                await Task.Delay(500, cancellationToken).ConfigureAwait(false);
+                await Task.Delay(NotFiredRetryDelayMs, cancellationToken).ConfigureAwait(false);
                 // Copied into a local so that the lambda captures the value decided here.
                 var retryToCard = toCard;
                 shot = await InvokeUnlessMute(
@@ -818,9 +818,9 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             }
             // Queued without a cancellation token: a caller who leaves does not cancel work that
             // other callers may share.
-            var bt = _sdk.InvokeAsync(() => PrefocusOnSdkThread(), CancellationToken.None);
-            _prefocusInFlight = bt;
-            return bt;
+            var prefocus = _sdk.InvokeAsync(() => PrefocusOnSdkThread(), CancellationToken.None);
+            _prefocusInFlight = prefocus;
+            return prefocus;
         }
     }
 
@@ -1429,8 +1429,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             _logger.LogWarning(
                 _shutterHeld || _evfAfLocked
                     ? "[canon] déclencheur ou mise au point encore tenus — session rouverte avant la photo"
-                    : "[canon] visée récemment refusée (occupé, rien de tenu) — session rouverte avant SaveTo",
-                Array.Empty<object>());
+                    : "[canon] visée récemment refusée (occupé, rien de tenu) — session rouverte avant SaveTo");
             CloseSession(quickRelease: false);
             EdsdkThread.SleepPumping(SessionReopenSettleMs);
             camera = EnsureSession();
@@ -1446,8 +1445,7 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
             if (extFlash)
             {
                 _logger.LogInformation(
-                    "[canon] visée coupée avant le déclenchement — flash de studio / sabot",
-                    Array.Empty<object>());
+                    "[canon] visée coupée avant le déclenchement — flash de studio / sabot");
             }
             StopEvf();
             EdsdkThread.SleepPumping(extFlash ? ExternalFlashSettleMs : EvfSettleMs);
@@ -1546,10 +1544,10 @@ public sealed class CanonEdsCameraService : ITetheredCamera, ICameraService, ICa
                 ResetShutterButton(BusyRetryBudget);
                 // A request that arrived between the wait and this point belongs to the silent
                 // NonAF trigger and is cancelled.
-                var stale2 = Interlocked.Exchange(ref _pendingTransfer, IntPtr.Zero);
-                if (stale2 != IntPtr.Zero)
+                var phantom = Interlocked.Exchange(ref _pendingTransfer, IntPtr.Zero);
+                if (phantom != IntPtr.Zero)
                 {
-                    CancelTransfer(stale2, "transfert fantôme après NonAF silencieux");
+                    CancelTransfer(phantom, "transfert fantôme après NonAF silencieux");
                 }
                 camera = _camera;
                 err = RetryShutterAfterSilentNonAf(camera);

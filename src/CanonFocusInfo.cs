@@ -4,7 +4,7 @@ namespace Quabetro.Hardware.Services;
 
 /// <summary>
 /// La structure <c>EdsFocusInfo</c> du SDK Canon EDSDK.h, décodée à la main depuis les octets
-/// bruts que CanonEdsCameraService copie du pointeur reçu dans OnCameraEvent.
+/// bruts que CanonEdsCameraService lit dans la propriété FocusInfo du boîtier.
 /// Plutôt qu'attendre la photo, on regarde si le boîtier annonce avoir réglé la mise au point.
 ///
 /// Mise en page : 5 × UInt32 d'en-tête (imageRect : x, y, largeur, hauteur, puis pointNumber) puis
@@ -46,7 +46,7 @@ public static class CanonFocusInfo
             var p = raw.Slice(HeaderBytes + i * PointBytes, PointBytes);
             // BitConverter reads in the machine's byte order. Only points whose first UInt32 is
             // exactly 1 are considered.
-            uint valid = BitConverter.ToUInt32(p[..4]);
+            uint valid = BitConverter.ToUInt32(p.Slice(ValidOffset, 4));
             if (valid != 1) continue;
             uint just = BitConverter.ToUInt32(p.Slice(JustFocusOffset, 4));
             // One focused valid point is enough, so the loop stops at the first one.
@@ -66,7 +66,7 @@ public static class CanonFocusInfo
         for (int i = 0; i < count; i++)
         {
             var p = raw.Slice(HeaderBytes + i * PointBytes, PointBytes);
-            uint valid = BitConverter.ToUInt32(p[..4]);
+            uint valid = BitConverter.ToUInt32(p.Slice(ValidOffset, 4));
             if (valid != 1) continue;
             uint just = BitConverter.ToUInt32(p.Slice(JustFocusOffset, 4));
             // A focused point cancels any failure seen before or after it, so the method returns
