@@ -219,20 +219,20 @@ public sealed class CompositeCameraService : ICameraService, ICaptureProgress, I
                 .Concat(_nikon.ClaimedDeviceNames())
                 .Concat(_sony.ClaimedDeviceNames())
                 .Where(n => !string.IsNullOrWhiteSpace(n)).ToList();
-            var woList = _opencv.ListDevices(refresh, tethered);
-            foreach (var w in woList.Devices)
+            var webcamList = _opencv.ListDevices(refresh, tethered);
+            foreach (var webcam in webcamList.Devices)
             {
                 // Un id peut déjà porter le préfixe opencv: — en ajouter un de plus donnerait opencv:opencv:0.
-                var id = w.Id.StartsWith("opencv:", StringComparison.OrdinalIgnoreCase)
-                    ? w.Id
-                    : "opencv:" + w.Id;
-                devices.Add(MarkSelected(new CameraDevice(id, "Webcam — " + w.Label, w.Index, false)));
+                var id = webcam.Id.StartsWith("opencv:", StringComparison.OrdinalIgnoreCase)
+                    ? webcam.Id
+                    : "opencv:" + webcam.Id;
+                devices.Add(MarkSelected(new CameraDevice(id, "Webcam — " + webcam.Label, webcam.Index, false)));
             }
 
             // An error is set only when nothing was found, or when only webcams were found.
             string? error = null;
             if (devices.Count == 0)
-                error = woList.Error
+                error = webcamList.Error
                     ?? JoinHints(_canon.SdkAvailable ? canonList.Error : null,
                                  _nikon.SdkAvailable ? nikonList.Error : null,
                                  _sony.SdkAvailable ? sonyList.Error : null)
@@ -320,35 +320,35 @@ public sealed class CompositeCameraService : ICameraService, ICaptureProgress, I
             {
                 if (!_canon.SdkAvailable)
                     return new CameraSelectResult(false, null, _canon.SdkError ?? "Boîtier Canon indisponible dans cette installation.");
-                var r = _canon.SelectDevice(norm);
-                return r.Ok ? new CameraSelectResult(true, r.Selected ?? norm, null) : r;
+                var result = _canon.SelectDevice(norm);
+                return result.Ok ? new CameraSelectResult(true, result.Selected ?? norm, null) : result;
             }
 
             if (norm.StartsWith("nikon:", StringComparison.OrdinalIgnoreCase))
             {
                 if (!_nikon.SdkAvailable)
                     return new CameraSelectResult(false, null, _nikon.SdkError ?? "Boîtier Nikon indisponible dans cette installation.");
-                var r = _nikon.SelectDevice(norm);
-                return r.Ok ? new CameraSelectResult(true, r.Selected ?? norm, null) : r;
+                var result = _nikon.SelectDevice(norm);
+                return result.Ok ? new CameraSelectResult(true, result.Selected ?? norm, null) : result;
             }
 
             if (norm.StartsWith("sony:", StringComparison.OrdinalIgnoreCase))
             {
                 if (!_sony.SdkAvailable)
                     return new CameraSelectResult(false, null, _sony.SdkError ?? "Boîtier Sony indisponible dans cette installation.");
-                var r = _sony.SelectDevice(norm);
-                return r.Ok ? new CameraSelectResult(true, r.Selected ?? norm, null) : r;
+                var result = _sony.SelectDevice(norm);
+                return result.Ok ? new CameraSelectResult(true, result.Selected ?? norm, null) : result;
             }
 
             // opencv:0 → index 0.
-            var idx = norm.StartsWith("opencv:", StringComparison.OrdinalIgnoreCase)
+            var index = norm.StartsWith("opencv:", StringComparison.OrdinalIgnoreCase)
                 ? norm.Substring("opencv:".Length)
                 : norm;
 
-            var wr = _opencv.SelectDevice(idx);
-            return wr.Ok
-                ? new CameraSelectResult(true, "opencv:" + (wr.Selected ?? idx), null)
-                : wr;
+            var webcamResult = _opencv.SelectDevice(index);
+            return webcamResult.Ok
+                ? new CameraSelectResult(true, "opencv:" + (webcamResult.Selected ?? index), null)
+                : webcamResult;
         }
     }
 
@@ -363,14 +363,14 @@ public sealed class CompositeCameraService : ICameraService, ICaptureProgress, I
     static string NormalizeId(string? deviceId)
     {
         if (string.IsNullOrWhiteSpace(deviceId)) return "opencv:0";
-        var t = deviceId.Trim();
+        var trimmed = deviceId.Trim();
         // SDK ids are lowercased. Webcam ids keep their case.
-        if (t.StartsWith("canon:", StringComparison.OrdinalIgnoreCase)) return t.ToLowerInvariant();
-        if (t.StartsWith("nikon:", StringComparison.OrdinalIgnoreCase)) return t.ToLowerInvariant();
-        if (t.StartsWith("sony:", StringComparison.OrdinalIgnoreCase)) return t.ToLowerInvariant();
-        if (t.StartsWith("opencv:", StringComparison.OrdinalIgnoreCase)) return t;
+        if (trimmed.StartsWith("canon:", StringComparison.OrdinalIgnoreCase)) return trimmed.ToLowerInvariant();
+        if (trimmed.StartsWith("nikon:", StringComparison.OrdinalIgnoreCase)) return trimmed.ToLowerInvariant();
+        if (trimmed.StartsWith("sony:", StringComparison.OrdinalIgnoreCase)) return trimmed.ToLowerInvariant();
+        if (trimmed.StartsWith("opencv:", StringComparison.OrdinalIgnoreCase)) return trimmed;
         // A bare "1" becomes "opencv:1".
-        return "opencv:" + t;
+        return "opencv:" + trimmed;
     }
 
     public void Dispose()

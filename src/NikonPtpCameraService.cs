@@ -571,13 +571,13 @@ public sealed partial class NikonPtpCameraService : ITetheredCamera, ICameraServ
         // accepts wins. The memory-buffer list ends with the direct triggers as a last resort.
         if (ToCardNow)
         {
-            if (Supports(PtpOp.NikonCaptureToMedia)) { yield return (PtpOp.NikonCaptureToMedia, [0xFFFFFFFE, 0]); }
+            if (Supports(PtpOp.NikonCaptureToMedia)) { yield return (PtpOp.NikonCaptureToMedia, [Ptp.CaptureWithAf, Ptp.CaptureToCard]); }
             if (Supports(PtpOp.InitiateCapture)) { yield return (PtpOp.InitiateCapture, [0, 0]); }
         }
         else
         {
             if (Supports(PtpOp.NikonAfCaptureSdram)) { yield return (PtpOp.NikonAfCaptureSdram, []); }
-            if (Supports(PtpOp.NikonCaptureToMedia)) { yield return (PtpOp.NikonCaptureToMedia, [0xFFFFFFFE, MediaParameter]); }
+            if (Supports(PtpOp.NikonCaptureToMedia)) { yield return (PtpOp.NikonCaptureToMedia, [Ptp.CaptureWithAf, MediaParameter]); }
             if (Supports(PtpOp.InitiateCapture)) { yield return (PtpOp.InitiateCapture, [0, 0]); }
             foreach (var direct in DirectTriggers()) { yield return direct; }
         }
@@ -585,14 +585,14 @@ public sealed partial class NikonPtpCameraService : ITetheredCamera, ICameraServ
 
     /// <summary><c>0</c> la carte du boîtier, <c>1</c> la mémoire tampon — l’écran « Carte mémoire » du dialogue de
     /// la borne.</summary>
-    private uint MediaParameter => ToCardNow ? 0U : 1U;
+    private uint MediaParameter => ToCardNow ? Ptp.CaptureToCard : Ptp.CaptureToSdram;
 
     /// <summary>Déclenchements sans mise au point.</summary>
     private IEnumerable<(ushort Op, uint[] Params)> DirectTriggers()
     {
-        if (ToCardNow && Supports(PtpOp.NikonCaptureToMedia)) { yield return (PtpOp.NikonCaptureToMedia, [uint.MaxValue, 0]); }
-        if (Supports(PtpOp.NikonCapture)) { yield return (PtpOp.NikonCapture, [uint.MaxValue]); }
-        if (Supports(PtpOp.NikonCaptureToMedia)) { yield return (PtpOp.NikonCaptureToMedia, [uint.MaxValue, MediaParameter]); }
+        if (ToCardNow && Supports(PtpOp.NikonCaptureToMedia)) { yield return (PtpOp.NikonCaptureToMedia, [Ptp.CaptureNoAf, Ptp.CaptureToCard]); }
+        if (Supports(PtpOp.NikonCapture)) { yield return (PtpOp.NikonCapture, [Ptp.CaptureNoAf]); }
+        if (Supports(PtpOp.NikonCaptureToMedia)) { yield return (PtpOp.NikonCaptureToMedia, [Ptp.CaptureNoAf, MediaParameter]); }
     }
 
     /// <summary>Attend la remise d’une photo JPEG : par les événements du boîtier quand il en envoie, sinon (et en
@@ -694,7 +694,7 @@ public sealed partial class NikonPtpCameraService : ITetheredCamera, ICameraServ
     private void PrepareRecordingTarget(WpdPtpDevice device)
     {
         var saveToCard = ToCardNow;
-        var wanted = (byte)(saveToCard ? 0 : 1);
+        var wanted = saveToCard ? Ptp.RecordingMediaCard : Ptp.RecordingMediaSdram;
         // The target is recorded before the write is attempted. A refused value is therefore not
         // sent again on this session until ToCardNow changes.
         if (_recordingMediaSet == wanted) { return; }                    // le boîtier a déjà ce réglage
