@@ -156,8 +156,8 @@ public sealed class DnpPrintService : IPrintService
                     // Fit factor keeps the whole image inside the margin box. Example: box 600x400
                     // hundredths, image 1800x1200 px gives min(0.333, 0.333) = 0.333, so the
                     // picture is drawn 600x400 before the alignment scale is applied.
-                    var f = Math.Min(bounds.Width / (float)image.Width, bounds.Height / (float)image.Height);
-                    var scale = f * (float)(align.ScalePct / 100.0);
+                    var fit = Math.Min(bounds.Width / (float)image.Width, bounds.Height / (float)image.Height);
+                    var scale = fit * (float)(align.ScalePct / 100.0);
                     var w = image.Width * scale;
                     var h = image.Height * scale;
                     // Offsets come in millimetres and Graphics works in hundredths of an inch
@@ -170,7 +170,7 @@ public sealed class DnpPrintService : IPrintService
                     e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     e.Graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
                     e.Graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                    e.Graphics.DrawImage(image, (float)x, (float)y, w, h);
+                    e.Graphics.DrawImage(image, x, y, w, h);
                     e.HasMorePages = false;
                 };
 
@@ -615,13 +615,13 @@ public sealed class DnpPrintService : IPrintService
                 // Per-printer spooler reads may fail; the row is still added with an unknown port
                 // and driver.
                 try { sp = WinPrinterProbe.ReadPrinter(printer); } catch { }
-                var tp = PrinterFacts.TransportOf(printer, sp?.Port, sp?.Network == true, sp?.DriverName);
+                var transport = PrinterFacts.TransportOf(printer, sp?.Port, sp?.Network == true, sp?.DriverName);
                 fallback.Add(new PrinterInventoryRow(
                     printer,
                     string.Equals(printer, defaultName, StringComparison.OrdinalIgnoreCase),
                     false,
-                    DescribeTransport(tp),
-                    tp,
+                    DescribeTransport(transport),
+                    transport,
                     sp?.DriverName));
             }
         }
@@ -687,12 +687,12 @@ public sealed class DnpPrintService : IPrintService
             // A missing or non-integer status gives null, which adds no status word.
             var status = p.TryGetProperty("PrinterStatus", out var st) && st.TryGetInt32(out var code) ? code : (int?)null;
 
-            var trans = PrinterFacts.TransportOf(name, portName, network, driverName);
-            var parts = new List<string> { DescribeTransport(trans) };
+            var transport = PrinterFacts.TransportOf(name, portName, network, driverName);
+            var parts = new List<string> { DescribeTransport(transport) };
             var state = DescribePrinterStatus(status);
             if (state != null) parts.Add(state);
             if (offline) parts.Add("hors ligne");
-            rows.Add(new PrinterInventoryRow(name, isDefault, offline, string.Join(" · ", parts), trans, driverName));
+            rows.Add(new PrinterInventoryRow(name, isDefault, offline, string.Join(" · ", parts), transport, driverName));
         }
         return rows;
     }

@@ -43,7 +43,7 @@ public static class DriverCut
         var root = Parse(capabilitiesXml);
         if (root == null) return null;
 
-        DriverCutFeature? no2in = null;
+        DriverCutFeature? cutOnly = null;
         foreach (var feature in root.Elements(Psf + "Feature"))
         {
             var name = ResolveName(feature);
@@ -56,7 +56,7 @@ public static class DriverCut
             if (!keyword) continue;
             // When the feature's own name or label already names the 2-inch output, a merely
             // affirmative option such as "On" counts as the strip option.
-            bool same2in = TwoInch.IsMatch(name.Value.name) || TwoInch.IsMatch(label);
+            bool namesTwoInch = TwoInch.IsMatch(name.Value.name) || TwoInch.IsMatch(label);
 
             // A negative wins over an affirmative that happens to contain it ("no-cut 2in" ≠ 2 inches).
             (string wire, string option)? strip = null;
@@ -71,9 +71,9 @@ public static class DriverCut
                 // output; the internal name is ignored for that exception.
                 if (Disabled.IsMatch(text) && !TwoInch.IsMatch(shown))
                     plain ??= pair.Value.name;
-                else if (TwoInch.IsMatch(text) || (same2in && Enabled.IsMatch(text)))
+                else if (TwoInch.IsMatch(text) || (namesTwoInch && Enabled.IsMatch(text)))
                     strip ??= (pair.Value.name, shown);
-                else if (!same2in)
+                else if (!namesTwoInch)
                     plain ??= pair.Value.name;
             }
             // A feature with no strip option is unusable, even if it names the cut.
@@ -84,10 +84,10 @@ public static class DriverCut
             var found = new DriverCutFeature(name.Value.uri, name.Value.name, label, s.wire, s.option, plain);
             // The first 2-inch-named feature wins at once; otherwise the first cut-only feature is
             // kept as fallback.
-            if (same2in) return found;
-            no2in ??= found;
+            if (namesTwoInch) return found;
+            cutOnly ??= found;
         }
-        return no2in;
+        return cutOnly;
     }
 
     /// <summary>The option that must be requested for the wanted orientation — the cut one when a
@@ -333,11 +333,11 @@ internal static class WinPrintTicket
     {
         // SetHdevmode needs a global handle, but the provider's buffer is not one, so it is copied
         // into a movable block first.
-        var mine = GlobalAlloc(GmemMoveable, (UIntPtr)size);
-        if (mine == IntPtr.Zero) throw new OutOfMemoryException("DEVMODE");
+        var handle = GlobalAlloc(GmemMoveable, (UIntPtr)size);
+        if (handle == IntPtr.Zero) throw new OutOfMemoryException("DEVMODE");
         try
         {
-            var locked = GlobalLock(mine);
+            var locked = GlobalLock(handle);
             if (locked == IntPtr.Zero) throw new InvalidOperationException("DEVMODE verrouillé");
             try
             {
@@ -347,17 +347,17 @@ internal static class WinPrintTicket
             }
             finally
             {
-                GlobalUnlock(mine);
+                GlobalUnlock(handle);
             }
 
-            doc.PrinterSettings.SetHdevmode(mine);
-            doc.DefaultPageSettings.SetHdevmode(mine);
+            doc.PrinterSettings.SetHdevmode(handle);
+            doc.DefaultPageSettings.SetHdevmode(handle);
         }
         finally
         {
             // SetHdevmode copies the block, so the local handle is freed even after a successful
             // hand-off.
-            GlobalFree(mine);
+            GlobalFree(handle);
         }
     }
 

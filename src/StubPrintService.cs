@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 namespace Quabetro.Hardware.Services;
 
 /// <summary>
-/// Spec §3.4 : stub pour tests / CI / dev sans CUPS. Journalise chaque
+/// Stub pour tests / CI / dev sans CUPS. Journalise chaque
 /// intention d'impression et retourne un succès déterministe. Aucun fichier
 /// n'est écrit autre que par l'appelant — l'image fournie reste intouchée.
 /// </summary>
@@ -23,7 +23,7 @@ public sealed class StubPrintService : IPrintService
     }
 
     /// <summary>
-    /// Stub Print — spec §19.3 : journalise l'intention d'impression
+    /// Stub Print : journalise l'intention d'impression
     /// (copies, paper, layout) et retourne un succès déterministe.
     /// </summary>
     public Task<PrintResult> PrintAsync(
@@ -73,8 +73,7 @@ public sealed class StubPrintService : IPrintService
         => new(true, 0, 0);
 
     /// <summary>
-    /// Stub Print — spec §19.3 : État temps réel simulé idle pour satisfaire
-    /// TU-INT-16 (boutons grisés). Les tests d'intégration backend
+    /// Stub Print : État temps réel simulé idle (boutons grisés). Les tests d'intégration backend
     /// (WebApplicationFactory) utilisent cette valeur pour couvrir le contrat.
     /// </summary>
     public PrinterLiveState LiveState(string printer)

@@ -11,7 +11,7 @@ using SixLabors.ImageSharp.Processing;
 namespace Quabetro.Hardware.Services;
 
 /// <summary>
-/// Mire « page de test » (spec §19.4 TU-20) : image 1800×1200 px @300 dpi envoyée
+/// Mire « page de test » : image 1800×1200 px @300 dpi envoyée
 /// telle quelle à l'imprimante — blanche avec un cadre noir de 5 px. Cachet
 /// d'attribution : nom de l'imprimante, alignement et couleurs appliqués, date.
 ///
@@ -134,7 +134,7 @@ internal static class TestPageImage
     private static float ScaleCheckTop => 722.83466f;
 
     /// <summary>
-    /// Barre de longueur étalonnée (spec §9.4) : segment horizontal noir de
+    /// Barre de longueur étalonnée : segment horizontal noir de
     /// 100 mm centré sur le visuel, terminé par deux repères verticaux. Sert à
     /// mesurer l'échelle réellement imprimée.
     /// </summary>
@@ -246,7 +246,7 @@ internal static class TestPageImage
     }
 
     /// <summary>
-    /// Nom de l'imprimante pour le cachet (spec §19.4 TU-10), tronqué à 40 caractères.
+    /// Nom de l'imprimante pour le cachet, tronqué à 40 caractères.
     /// </summary>
     private static string ShortenPrinter(string? printerName)
     {
