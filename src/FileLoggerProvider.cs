@@ -43,7 +43,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
     }
 
     /// <summary>The file currently being written.</summary>
-    public string Path0 => _path;
+    public string FilePath => _path;
 
     /// <summary>The last <paramref name="maxLines"/> lines of the log, oldest first.</summary>
     public IReadOnlyList<string> Tail(int maxLines)

@@ -90,17 +90,17 @@ public sealed class ImageSharpComposeService : IComposeService
         // One photo takes one column, up to four use two, more use three; rows grow as needed.
         var columns = count <= 1 ? 1 : count <= 4 ? 2 : 3;
         var rows = (int)Math.Ceiling(count / (double)columns);
-        const int m = 40, gap = 24;
+        const int margin = 40, gap = 24;
         // Integer division may leave a few spare pixels at the right and bottom edges, e.g. two
         // columns give (1800-80-24)/2 = 848.
-        var w = (CanvasWidth - m * 2 - gap * (columns - 1)) / columns;
-        var h = (CanvasHeight - m * 2 - gap * (rows - 1)) / rows;
+        var w = (CanvasWidth - margin * 2 - gap * (columns - 1)) / columns;
+        var h = (CanvasHeight - margin * 2 - gap * (rows - 1)) / rows;
         var slots = new List<Slot>(count);
         for (var i = 0; i < count; i++)
         {
             var col = i % columns;
             var row = i / columns;
-            slots.Add(new Slot(m + col * (w + gap), m + row * (h + gap), w, h));
+            slots.Add(new Slot(margin + col * (w + gap), margin + row * (h + gap), w, h));
         }
 
         return slots;

@@ -38,16 +38,16 @@ public static class PhotoStorage
             // An empty string here means no drive gets flagged as the system drive, since the
             // comparison below requires a non-empty root.
             var systemRoot = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "";
-            var Volumes = new List<Volume>();
-            foreach (var Drive in DriveInfo.GetDrives())
+            var volumes = new List<Volume>();
+            foreach (var drive in DriveInfo.GetDrives())
             {
                 try
                 {
                     // An empty card reader or an unformatted card is skipped.
-                    if (!Drive.IsReady)
+                    if (!drive.IsReady)
                         continue;
                     // Skipping these leaves fixed, removable and unknown drive types in the list.
-                    switch (Drive.DriveType)
+                    switch (drive.DriveType)
                     {
                         case DriveType.NoRootDirectory:
                         case DriveType.Network:
@@ -55,13 +55,13 @@ public static class PhotoStorage
                         case DriveType.Ram:
                             continue;
                     }
-                    var root = Drive.RootDirectory.FullName;
-                    Volumes.Add(new Volume(
+                    var root = drive.RootDirectory.FullName;
+                    volumes.Add(new Volume(
                         root,
-                        string.IsNullOrWhiteSpace(Drive.VolumeLabel) ? null : Drive.VolumeLabel,
-                        Drive.AvailableFreeSpace,
-                        Drive.TotalSize,
-                        Drive.DriveType == DriveType.Removable,
+                        string.IsNullOrWhiteSpace(drive.VolumeLabel) ? null : drive.VolumeLabel,
+                        drive.AvailableFreeSpace,
+                        drive.TotalSize,
+                        drive.DriveType == DriveType.Removable,
                         !string.IsNullOrEmpty(systemRoot)
                             && string.Equals(root, systemRoot, StringComparison.OrdinalIgnoreCase)));
                 }
@@ -70,7 +70,7 @@ public static class PhotoStorage
                     // One drive we cannot read must not take the picker down with it.
                 }
             }
-            return Volumes;
+            return volumes;
         }
         catch
         {
@@ -91,34 +91,34 @@ public static class PhotoStorage
             {
                 // Free space is shown in whole gibibytes, rounded down: 1,610,612,736 free bytes
                 // shows as 1.
-                var Drives = System.IO.DriveInfo.GetDrives()
+                var drives = DriveInfo.GetDrives()
                     .Where(d => d.IsReady)
                     .Select(d => new Entry(
                         string.IsNullOrWhiteSpace(d.VolumeLabel) ? d.Name : $"{d.VolumeLabel} ({d.Name.TrimEnd('\\', '/')})",
                         d.RootDirectory.FullName,
                         $"{d.AvailableFreeSpace / (1024L * 1024 * 1024)} Go libres"))
                     .ToList();
-                return new Listing(true, null, null, Drives);
+                return new Listing(true, null, null, drives);
             }
             // A relative path resolves against the process's current directory, so the listing may
             // not be where the operator expects.
-            var Dir = new DirectoryInfo(Path.GetFullPath(path));
-            if (!Dir.Exists)
-                return new Listing(false, Dir.FullName, null, Array.Empty<Entry>(), "Dossier introuvable.");
+            var dir = new DirectoryInfo(Path.GetFullPath(path));
+            if (!dir.Exists)
+                return new Listing(false, dir.FullName, null, Array.Empty<Entry>(), "Dossier introuvable.");
             // Null at a drive root, which is how the picker knows there is nothing above.
-            var Parent = Dir.Parent?.FullName;
-            var Entries = Dir.EnumerateDirectories()
+            var parent = dir.Parent?.FullName;
+            var entries = dir.EnumerateDirectories()
                 .Where(d => (d.Attributes & (FileAttributes.Hidden | FileAttributes.System)) == 0)
                 .OrderBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase)
                 .Select(d => new Entry(d.Name, d.FullName))
                 .ToList();
-            return new Listing(true, Dir.FullName, Parent, Entries);
+            return new Listing(true, dir.FullName, parent, entries);
         }
-        catch (Exception Error)
+        catch (Exception error)
         {
             // Any failure, including access denied on a folder, comes back as a listing with the
             // exception message and no entries.
-            return new Listing(false, path, null, Array.Empty<Entry>(), Error.Message);
+            return new Listing(false, path, null, Array.Empty<Entry>(), error.Message);
         }
     }
 
@@ -131,23 +131,23 @@ public static class PhotoStorage
             return (false, "Chemin de dossier invalide.");
         try
         {
-            var Full = Path.GetFullPath(root);
-            if (!Directory.Exists(Full))
+            var full = Path.GetFullPath(root);
+            if (!Directory.Exists(full))
                 return (false, "Dossier introuvable.");
             // A fresh GUID name keeps the probe from colliding with an existing file or with a
             // probe left by an earlier run.
-            var Probe = Path.Combine(Full, $".quabetro-test-{Guid.NewGuid():N}.tmp");
-            File.WriteAllText(Probe, "ok");
-            File.Delete(Probe);
+            var probe = Path.Combine(full, $".quabetro-test-{Guid.NewGuid():N}.tmp");
+            File.WriteAllText(probe, "ok");
+            File.Delete(probe);
             return (true, null);
         }
         catch (UnauthorizedAccessException)
         {
             return (false, "Écriture refusée dans ce dossier — choisissez-en un autre.");
         }
-        catch (Exception Error)
+        catch (Exception error)
         {
-            return (false, Error.Message);
+            return (false, error.Message);
         }
     }
 
@@ -174,42 +174,42 @@ public static class PhotoStorage
     {
         if (string.IsNullOrWhiteSpace(root) || !Path.IsPathRooted(root))
             return (false, null, "Dossier de stockage invalide.");
-        var Event = SafeSegment(eventFolder);
-        var File = SafeSegment(fileName);
-        if (Event is null || File is null)
+        var eventName = SafeSegment(eventFolder);
+        var file = SafeSegment(fileName);
+        if (eventName is null || file is null)
             return (false, null, "Nom de dossier ou de fichier invalide.");
         // The manifest is the only thing written outside a named subfolder, and it goes at the
         // event root; nothing else may name its own path.
-        var AtRoot = subfolder == EventRoot;
+        var atRoot = subfolder == EventRoot;
         // "." is accepted only together with the manifest name; any other subfolder must be one of
         // the fixed names, compared case-sensitively.
-        if (AtRoot ? File != ManifestName : subfolder is null || !AllowedSubfolders.Contains(subfolder))
+        if (atRoot ? file != ManifestName : subfolder is null || !AllowedSubfolders.Contains(subfolder))
             return (false, null, "Sous-dossier inconnu.");
         if (containedSource is null && bytes is null)
             return (false, null, "Rien à écrire.");
         try
         {
-            var Full = Path.GetFullPath(root);
-            if (!System.IO.Directory.Exists(Full))
+            var full = Path.GetFullPath(root);
+            if (!Directory.Exists(full))
                 return (false, null, "Dossier de stockage introuvable — clé ou disque débranché ?");
-            // Event and the file name have passed SafeSegment, and subfolder is either "." or a
+            // The event and file names have passed SafeSegment, and subfolder is either "." or a
             // fixed name, so the destination stays inside root.
-            var Directory = AtRoot ? Path.Combine(Full, Event) : Path.Combine(Full, Event, subfolder!);
-            System.IO.Directory.CreateDirectory(Directory);
-            var Dest = Path.Combine(Directory, File);
+            var directory = atRoot ? Path.Combine(full, eventName) : Path.Combine(full, eventName, subfolder!);
+            Directory.CreateDirectory(directory);
+            var dest = Path.Combine(directory, file);
             // Write through a sibling temp name; copying straight at the destination would
             // leave a half-written image behind a name that reads as finished if the card
             // disappears mid-copy.
-            var Temp = Dest + ".part";
+            var temp = dest + ".part";
             try
             {
                 if (containedSource is not null)
-                    System.IO.File.Copy(containedSource, Temp, overwrite: true);
+                    File.Copy(containedSource, temp, overwrite: true);
                 else
-                    System.IO.File.WriteAllBytes(Temp, bytes!);
+                    File.WriteAllBytes(temp, bytes!);
                 // The destination name appears only once the content is complete; an existing file
                 // of that name is replaced.
-                System.IO.File.Move(Temp, Dest, overwrite: true);
+                File.Move(temp, dest, overwrite: true);
             }
             catch
             {
@@ -217,36 +217,36 @@ public static class PhotoStorage
                 // from the delete.
                 try
                 {
-                    System.IO.File.Delete(Temp);
+                    File.Delete(temp);
                 }
                 catch
                 {
                 }
                 throw;
             }
-            return (true, Dest, null);
+            return (true, dest, null);
         }
-        catch (Exception Error)
+        catch (Exception error)
         {
             // Callers get the exception message instead of an exception, the same way Browse and
             // Check report failures.
-            return (false, null, Error.Message);
+            return (false, null, error.Message);
         }
     }
 
     private static string? SafeSegment(string? raw)
     {
         // Surrounding whitespace is dropped, so " photo.jpg " is stored as "photo.jpg".
-        var Value = raw?.Trim();
+        var value = raw?.Trim();
         // "." and ".." would point at the same or parent folder instead of naming a new segment.
-        if (string.IsNullOrEmpty(Value) || Value == "." || Value == "..")
+        if (string.IsNullOrEmpty(value) || value == "." || value == "..")
             return null;
-        if (Value.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+        if (value.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             return null;
         // Separators and ':' are rejected explicitly as well, because the invalid-character set
         // differs between operating systems.
-        if (Value.Contains('/') || Value.Contains('\\') || Value.Contains(':'))
+        if (value.Contains('/') || value.Contains('\\') || value.Contains(':'))
             return null;
-        return Value;
+        return value;
     }
 }

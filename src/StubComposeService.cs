@@ -7,7 +7,7 @@ using Quabetro.Hardware.Models;
 namespace Quabetro.Hardware.Services;
 
 /// <summary>
-/// Stub déterministe (spec §2.2) : écrit l'image fusionnée + un sidecar du
+/// Stub déterministe : écrit l'image fusionnée + un sidecar du
 /// rendu d'intention pour que la logique du service DB soit testable sans
 /// canvas réel.
 /// </summary>

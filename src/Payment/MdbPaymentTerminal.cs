@@ -344,23 +344,23 @@ public sealed class MdbPaymentTerminal : IPaymentTerminal, IDisposable
     {
         lock (_gate)
         {
-            var c = Find(chargeId);
-            if (c is null) return null;
+            var charge = Find(chargeId);
+            if (charge is null) return null;
             // Only an open or approved charge sends a command. Finished charges are returned
             // unchanged.
-            if (c.Open)
+            if (charge.Open)
             {
-                c.Status = "cancelled";
-                c.Message = "Paiement abandonné.";
+                charge.Status = "cancelled";
+                charge.Message = "Paiement abandonné.";
                 SendQuiet(MdbProtocol.CancelRequest);
             }
-            else if (c.Status == "approved")
+            else if (charge.Status == "approved")
             {
-                c.Status = "reverted";
-                c.Message = "Paiement annulé : séance non démarrée.";
+                charge.Status = "reverted";
+                charge.Message = "Paiement annulé : séance non démarrée.";
                 SendQuiet(MdbProtocol.Revert);
             }
-            return c.Snapshot();
+            return charge.Snapshot();
         }
     }
 
@@ -368,15 +368,15 @@ public sealed class MdbPaymentTerminal : IPaymentTerminal, IDisposable
     {
         lock (_gate)
         {
-            var c = Find(chargeId);
-            if (c is null) return null;
+            var charge = Find(chargeId);
+            if (charge is null) return null;
             // Only an approved charge is closed. Repeated or late calls return the current
             // snapshot and send nothing.
-            if (c.Status != "approved") return c.Snapshot();
-            c.Status = delivered ? "completed" : "reverted";
+            if (charge.Status != "approved") return charge.Snapshot();
+            charge.Status = delivered ? "completed" : "reverted";
             // Not delivered means the approved payment is reverted instead of ended.
             SendQuiet(delivered ? MdbProtocol.End(_firmware) : MdbProtocol.Revert);
-            return c.Snapshot();
+            return charge.Snapshot();
         }
     }
 
